@@ -44,7 +44,7 @@ public static class SlowdownMonitor
                 ) ?? throw new IOException("Missing monitor plan.");
             if (
                 !Guid.TryParseExact(plan.Session, "N", out var _)
-                || plan.Map != @"Local\NORRADOR-slowdown-" + plan.Session
+                || plan.Map != @"Local\REO-slowdown-" + plan.Session
                 || plan.Game is not ("file1" or "file2")
             )
                 throw new IOException("Invalid session identity.");
