@@ -60,6 +60,17 @@ public static class ModernCamera
         + (left ? ",aim_side=-50" : ""),
     };
   }
+  /// <summary>Whether the game executable carries the camera mod (cached per file size and time).</summary>
+  public static bool Supported(string image)
+  {
+    var info = new System.IO.FileInfo(image);
+    if (!info.Exists) return false;
+    lock (supportCache)
+      if (supportCache.TryGetValue(info.FullName, out var known) && known.Len == info.Length && known.Mtime == info.LastWriteTimeUtc) return known.Supported;
+    bool supported = GameSession.HasMarker(info.FullName, BuildMarker);
+    lock (supportCache) supportCache[info.FullName] = (info.Length, info.LastWriteTimeUtc, supported);
+    return supported;
+  }
   private static string F(double v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 }
 

@@ -4,7 +4,7 @@ namespace Outbreak.Launcher;
 
 internal static class SignupEndpoints
 {
-    internal static Uri For(Settings settings, string? hostedAddress)
+    internal static Uri? For(Settings settings, string? hostedAddress = null)
     {
         OnlineOptions.TryHost(settings.CoopHost, out var configuredHost);
         if (settings.ResolvedCoopMode == "host" && (hostedAddress is null || hostedAddress == configuredHost))

@@ -55,6 +55,7 @@ public static class Storage
         home = Resolve(root, requested);
         Initialized = false;
     }
+    public static Task Initialize(string root) => Initialize(root, false, null, CancellationToken.None);
     public static async Task Initialize(string root, bool importLegacy, IProgress<StorageProgress>? progress, CancellationToken cancel, bool exclusive = true)
     {
         CheckWritable(Home);

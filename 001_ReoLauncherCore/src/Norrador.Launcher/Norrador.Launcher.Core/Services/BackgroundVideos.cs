@@ -68,7 +68,7 @@ internal static class BackgroundVideos
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return []; }
     }
-    internal static Range Entry(Stream input, Range archive, int index, int? expectedCount = null)
+    internal static Range Entry(Stream input, Range archive, int index = 0, int? expectedCount = null)
     {
         if (!input.CanSeek || archive.Offset < 0 || archive.Length < 8 || archive.Offset > input.Length - archive.Length)
             throw new InvalidDataException("Invalid AFS extent.");
