@@ -41,6 +41,7 @@ internal static class RawInputPads
 
     internal static Snapshot? Enumerate()
     {
+        if (!OperatingSystem.IsWindows()) return null; // raw input is a Windows API
         uint size = (uint)Marshal.SizeOf<DeviceList>();
         for (int attempt = 0; attempt < 3; attempt++)
         {

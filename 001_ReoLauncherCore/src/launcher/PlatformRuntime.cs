@@ -81,7 +81,7 @@ internal static class PlatformRuntime
         start.Environment["REO_MACOS_KEYS"] = string.Join(',',
             Ps2.Select(name => MacKey(settings.Keyboard[name])));
         start.Environment["REO_MACOS_CAMERA_KEYS"] = string.Join(',',
-            InputMapping.Camera.Select(a => MacKey(settings.Keyboard[a.id])));
+            InputMapping.Camera.Select(a => MacKey(settings.Keyboard[a.Id])));
         var profile = controller.SelectedDevice.Kind == "playstation" ? settings.PlayStation : settings.Xbox;
         start.Environment["REO_MACOS_DEADZONE"] = profile.DeadZone.ToString();
         start.Environment["REO_MACOS_SWAP_STICKS"] = profile.SwapSticks ? "1" : "0";
@@ -92,7 +92,7 @@ internal static class PlatformRuntime
         start.Environment["REO_MACOS_PAD_MAPPING"] = string.Join(',', Ps2.Select(name =>
         {
             var code = profile.Buttons.GetValueOrDefault(name, InputMapping.PadDefaults()[name]);
-            var action = InputMapping.Actions.FirstOrDefault(a => a.code == code).name;
+            var action = InputMapping.Actions.FirstOrDefault(a => a.Code == code).Id;
             var position = Array.IndexOf(Ps2, action);
             return position >= 0 ? position : 16;
         }));
