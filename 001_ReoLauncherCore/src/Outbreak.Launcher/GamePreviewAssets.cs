@@ -187,7 +187,7 @@ internal static partial class GamePreviewAssets
         Require(meshes.Count > 0 && skins.Count == 4, "Incomplete Kevin preview model.");
         return new(meshes, textures, bones, [.. skins], source);
     }
-    private static PreviewTexture DecodeTexture(byte[] b)
+    internal static PreviewTexture DecodeTexture(byte[] b)
     {
         Require(b.Length >= 64 && b.AsSpan(0, 4).SequenceEqual("TIM2"u8), "Invalid preview TIM2 texture.");
         int o = b[5] == 0 ? 16 : 128, total = I(b, o), palette = I(b, o + 4), width = I(b, o + 8);

@@ -31,7 +31,7 @@ public static class DiscImport
     private static readonly Dictionary<string, ImportManifest?> manifests =
         new(StringComparer.OrdinalIgnoreCase);
 
-    private static ImportManifest? Manifest(string folder)
+    internal static ImportManifest? Manifest(string folder)
     {
         lock (manifests)
         {
@@ -90,7 +90,7 @@ public static class DiscImport
         }
     }
 
-    private static bool Complete(string folder, ImportManifest m, GameDefinition game)
+    internal static bool Complete(string folder, ImportManifest m, GameDefinition game)
     {
         var data = Path.Combine(folder, "data");
         foreach (var entry in m.Files)
@@ -110,7 +110,7 @@ public static class DiscImport
             .Equals(m.ElfSha256, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool SafeRelative(string name) =>
+    internal static bool SafeRelative(string name) =>
         !Path.IsPathRooted(name) && name.Length > 0 &&
         !name.Split('/', '\\').Any(
             p => p is "" or "." or ".." || p.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0);

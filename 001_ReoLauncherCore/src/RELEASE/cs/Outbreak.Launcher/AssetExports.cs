@@ -10,7 +10,7 @@ public static partial class AssetExports {
  static void Require(bool value,string message){if(!value)throw new IOException(message);}
  static string[] Archives(string game)=>game switch{"file1"=>["NETBIO00.DAT","NETBIO01.DAT","NETBIO02.DAT"],"file2"=>["NETBIO00.DAT","NETBIO01.DAT"],_=>throw new IOException("Original asset export supports File #1 and File #2.")};
  public static string GameFolder(string game,string? home=null){Archives(game);return Path.Combine(Path.GetFullPath(home??Settings.Home),"asset-exports",game);}
- static List<AssetArchive> Snapshot(string data,string game)=>Archives(game).Select(name=>{var file=new FileInfo(Path.Combine(data,name));Require(file.Exists&&file.Length<=uint.MaxValue,"Missing or oversized asset archive: "+name);return new AssetArchive(name,file.Length,file.LastWriteTimeUtc.Ticks);}).ToList();
+ internal static List<AssetArchive> Snapshot(string data,string game)=>Archives(game).Select(name=>{var file=new FileInfo(Path.Combine(data,name));Require(file.Exists&&file.Length<=uint.MaxValue,"Missing or oversized asset archive: "+name);return new AssetArchive(name,file.Length,file.LastWriteTimeUtc.Ticks);}).ToList();
  static string Identity(string game,string elf,List<AssetArchive> archives)=>Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new{game,elf,archives},Json)))).ToLowerInvariant();
  static bool Within(string path,string parent)=>path.Equals(parent,StringComparison.OrdinalIgnoreCase)||path.StartsWith(Path.TrimEndingDirectorySeparator(parent)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);
  static void RejectLink(string path){Require((File.GetAttributes(path)&FileAttributes.ReparsePoint)==0,"Original asset exports cannot use linked files or folders: "+path);}
@@ -56,7 +56,7 @@ public static partial class AssetExports {
       exported.Add(new(item.Entry.Path,item.File,item.Entry.Name,item.Entry.Size,Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant(),item.Entry.Offset));
      }
      WriteJson(writer,ReferenceHeader,new{format=1,kind="original-assets",game,elf,grouping="single",group=groupPack.Key,assets="assets.json",strings=suppliedIndex==null?"executable-strings/string-reference.json":null});
-     WriteJson(writer,"assets.json",new{format=1,complete=true,game,elf,assets=exported});
+     WriteJson(writer,"assets.json",new{format=1,complete=true,game,elf,entries=exported});
      if(suppliedIndex==null){progress?.Report(new(0,0,"Extracting executable string references","Exporting original assets"));
       ElfStringReferences.Write(writer,Path.Combine(data,GameDefinition.Find(game).ElfName),game,cancel);
       GamePaks.Write(writer,data,game,exported,progress,cancel);
