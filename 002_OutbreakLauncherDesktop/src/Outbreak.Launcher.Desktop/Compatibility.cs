@@ -12,7 +12,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Reo.Launcher.Core.Domain;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -26,6 +25,18 @@ using System.Threading.Tasks;
 namespace Outbreak.Launcher.Desktop.Compatibility;
 
 public sealed record Style(string Key);
+
+public enum Visibility { Visible, Hidden, Collapsed }
+
+public enum MessageBoxResult { None, OK, Yes, No }
+
+public enum MessageBoxButton { OK, YesNo }
+
+public enum MessageBoxImage { None, Warning, Information }
+
+// The WPF name of Avalonia's drag-and-drop event arguments.
+public sealed class DragEventArgs(RoutedEvent<Avalonia.Input.DragEventArgs> routedEvent, IDataTransfer dataTransfer, Interactive target, Point position,
+    KeyModifiers modifiers) : Avalonia.Input.DragEventArgs(routedEvent, dataTransfer, target, position, modifiers);
 
 // WPF-style view properties emulated over Avalonia controls.  A tooltip is an
 // attached property there, and a style key becomes a set of Classes.
@@ -192,6 +203,23 @@ public static class ViewProperties
         var scroller = Scroller(box);
         if(scroller is not null) scroller.Offset = new Vector(Math.Max(0, offset), scroller.Offset.Y);
     }
+}
+
+// The launcher's colours: warm ivory text on soft black, burnt-orange accents.
+public static class Palette
+{
+    public static readonly Rgba SoftBlack = Rgba.FromRgb(20, 19, 17);
+    public static readonly Rgba SoftBlackRaised = Rgba.FromRgb(33, 31, 28);
+    public static readonly Rgba BurntOrange = Rgba.FromRgb(204, 85, 0);
+    public static readonly Rgba WarmIvory = Rgba.FromRgb(243, 236, 223);
+    public static readonly Rgba WarmIvoryMuted = Rgba.FromRgb(168, 160, 146);
+    public static readonly Rgba Accent = BurntOrange;
+    public static readonly Rgba AccentDeep = Rgba.FromRgb(140, 58, 0);
+    public static readonly Rgba Text = WarmIvory;
+    public static readonly Rgba TextMuted = WarmIvoryMuted;
+    public static readonly Rgba Background = SoftBlack;
+
+    public static Rgba WithAlpha(Rgba color, byte alpha) => color with { A = alpha };
 }
 
 public static class VisualPalette
