@@ -9,8 +9,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Outbreak.Launcher.Internals;
-using Outbreak.Launcher.Desktop.Batteries;
 using Outbreak.Launcher.Desktop.Compatibility;
 using Outbreak.Launcher.Desktop.Controls;
 using System;
@@ -35,7 +33,7 @@ public partial class MainWindow : Window {
         diagramImage = new Image { Source = controllerArtwork, Stretch = Stretch.Fill, IsHitTestVisible = false, UseLayoutRounding = false };
         RenderOptions.SetBitmapInterpolationMode(diagramImage, BitmapInterpolationMode.HighQuality);
         ControllerDiagram.Children.Add(diagramImage);
-        foreach (var action in InputMapping.Actions) {
+        foreach (var action in InputMapping.Actions.Select(a => (ActionId: a.Id, a.Label))) {
             var leader = new Polyline { Stroke = VisualPalette.Brush(Palette.TextMuted, 120), StrokeThickness = 1, IsHitTestVisible = false, UseLayoutRounding = false };
             ControllerDiagram.Children.Add(leader);
             bindingLeaders[action.ActionId] = leader;
@@ -73,7 +71,7 @@ public partial class MainWindow : Window {
             side[top4[i]] = new Point(columnsLeft + i * 152, 0);
             side[bottom4[i]] = new Point(columnsLeft + i * 152, bottomRow);
         }
-        foreach (var binding in InputMapping.Actions) {
+        foreach (var binding in InputMapping.Actions.Select(a => (ActionId: a.Id, a.Label))) {
             if (!bindingButtons.TryGetValue(binding.ActionId, out var button)) continue;
             var anchor = ControllerAnchors[binding.ActionId];
             var target = new Point(left + anchor.X * width, top + anchor.Y * height);
@@ -326,6 +324,18 @@ public partial class MainWindow : Window {
     }
 
     private void CancelDeleteCard(object? sender, RoutedEventArgs e) { cardToDelete = null; DeleteCardPanel.Visibility = Visibility.Collapsed; }
+
+    private async void ConfirmDeleteCard(object? sender, RoutedEventArgs e) {
+        if (cardToDelete is not { } card || deletingCard || game.Running || launching || backingUp) return;
+        var recyclable = MemoryCards.CanRecycle(card.Folder);
+        deletingCard = true; RefreshCardAvailability();
+        try {
+            await Task.Run(() => MemoryCards.DeleteProfile(settings, root, card));
+            CancelDeleteCard(sender, e); UpdateSaves(); RefreshReadyCheck();
+            Status.Text = recyclable ? $"Memory card moved to the {PlatformText.RecycleBin}." : "Memory card removed. Its folder was kept.";
+        } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException) { Status.Text = ex.Message; }
+        finally { deletingCard = false; RefreshCardAvailability(); }
+    }
 
     private void InitializeModernCamera() {
         modernCameraUpdating = true;

@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                             return "Verified game PAK: " + game.Name;
                         }
                         using DiscImage image = new(file.FullName);
-                        return DiscValidation.Check(image, game, DiscImport.ExpectedElf(game.Id)).Description;
+                        return DiscValidation.Check(image, game, DiscImport.ExpectedElf(game.Id), CancellationToken.None).Description;
                     });
                 discCheck = new DiscCheck(
                     game.Id, file.FullName, file.Length, file.LastWriteTimeUtc.Ticks, true, message);
@@ -184,6 +184,9 @@ public partial class MainWindow : Window
     {
         if (initialized) await EstimateRemoval();
     }
+
+    private static string Duration(TimeSpan value) => value.TotalHours >= 1
+        ? $"{(int)value.TotalHours} h {value.Minutes:00} min" : $"{value.Minutes}:{value.Seconds:00}";
 
     private static string Computer => OperatingSystem.IsMacOS() ? "Mac" : OperatingSystem.IsWindows() ? "PC" : "computer";
     private IProgress<ImportProgress> BeginDiscImport()
@@ -366,7 +369,7 @@ public partial class MainWindow : Window
             PrepareImportedBackgroundVideos();
             if (LocalBuildKit)
                 await LocalGameBuild.Ensure(
-                    root, imported, progress, importCancellation.Token, settingsId: settings.Game.Id);
+                    root, imported, progress, importCancellation.Token, game: settings.Game.Id);
             settings.Save();
             OriginalAssetExport? assets = null;
             if (!settings.UsesGamePak() && settings.WantsOriginalAssetPaks())

@@ -87,8 +87,8 @@ public partial class MainWindow
         ControllerDetail.Text = "Reconnect this device, or select another.";
         ControllerDetail.Visibility = device.Available ? Visibility.Collapsed : Visibility.Visible;
         DeadZoneLabel.Text = $"Dead zone: {controller.Profile.DeadZone}%";
-        LeftPlot.Update(controller.State, controller.Profile.DeadZone, swap: false);
-        RightPlot.Update(controller.State, controller.Profile.DeadZone, swap: true);
+        LeftPlot.Update(controller.State, controller.Profile.DeadZone, rightStick: false);
+        RightPlot.Update(controller.State, controller.Profile.DeadZone, rightStick: true);
         UpdateBindingFeedback();
         if (captureTarget.Length != 0 && !keyboard)
         {
@@ -139,9 +139,9 @@ public partial class MainWindow
         InputLayoutPanel.Visibility = Visibility.Visible;
         InputBindingsPanel.Visibility = Visibility.Collapsed;
         ModernCameraPanel.Visibility = Visibility.Collapsed;
-        LayoutTab.BorderBrush = Palette.Brush(Palette.Accent);
-        BindingsTab.BorderBrush = Palette.Brush(Palette.Text, 31);
-        ModernCameraTab.BorderBrush = Palette.Brush(Palette.Text, 31);
+        LayoutTab.BorderBrush = VisualPalette.Brush(Palette.Accent);
+        BindingsTab.BorderBrush = VisualPalette.Brush(Palette.Text, 31);
+        ModernCameraTab.BorderBrush = VisualPalette.Brush(Palette.Text, 31);
     }
     private void ShowBindings(object? sender, RoutedEventArgs e)
     {
@@ -150,9 +150,9 @@ public partial class MainWindow
         InputBindingsPanel.Visibility = Visibility.Visible;
         BuildBindingRows();
         RefreshControllerArtwork();
-        BindingsTab.BorderBrush = Palette.Brush(Palette.Accent);
-        LayoutTab.BorderBrush = Palette.Brush(Palette.Text, 31);
-        ModernCameraTab.BorderBrush = Palette.Brush(Palette.Text, 31);
+        BindingsTab.BorderBrush = VisualPalette.Brush(Palette.Accent);
+        LayoutTab.BorderBrush = VisualPalette.Brush(Palette.Text, 31);
+        ModernCameraTab.BorderBrush = VisualPalette.Brush(Palette.Text, 31);
     }
     private void BuildBindingRows()
     {
@@ -321,7 +321,7 @@ public partial class MainWindow
     {
         StackPanel panel = new();
         panel.Children.Add(new Rc1TextBlock { Text = label, FontSize = 14, VerticalAlignment = VerticalAlignment.Center,
-            Foreground = Palette.Brush(Palette.TextMuted) });
+            Foreground = VisualPalette.Brush(Palette.TextMuted) });
         Rc1TextBlock value = new Rc1TextBlock { Text = captureTarget == id ? "Waiting..." :
             InputMapping.SourceName(CurrentBindings.GetValueOrDefault(id), controller.SelectedDevice.Kind),
             FontSize = 16, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,

@@ -195,6 +195,7 @@ public sealed class Settings
     // Game 1
     public string Exe { get; set; } = "";
     public string Iso { get; set; } = "";
+    public string PickerDirectory { get; set; } = "";
 
     // Launcher window and presentation.
     public static string Home => Storage.Home;

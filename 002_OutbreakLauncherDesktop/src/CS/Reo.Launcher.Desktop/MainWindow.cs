@@ -31,7 +31,6 @@ using AvaloniaGrid = Avalonia.Controls.Grid;
 using AvaloniaStackPanel = Avalonia.Controls.StackPanel;
 using AvaloniaWindow = Avalonia.Controls.Window;
 using AvaloniaWindowState = Avalonia.Controls.WindowState;
-using AvaloniaClosedEventArgs = Avalonia.Controls.WindowClosedEventArgs;
 using AvaloniaClosingEventArgs = Avalonia.Controls.WindowClosingEventArgs;
 using DragEventArgs = Outbreak.Launcher.Desktop.Compatibility.DragEventArgs;
 using SelectionChangedEventArgs = Avalonia.Controls.SelectionChangedEventArgs;
@@ -234,6 +233,19 @@ namespace Outbreak.Launcher.Desktop
                 graphicsScene = null;
                 graphicsPreviewSource = "";
                 graphicsPreviewVersion++;
+            }
+        }
+
+        // Renders the preview again from inside the layout pass that the preview's own render starts.
+        private sealed class GraphicsPreviewReentryFixture(MainWindow window)
+        {
+            internal bool reentered, ownedDuringLayout, nestedCompleted;
+
+            internal void RenderDuringLayout(object? sender, SizeChangedEventArgs e)
+            {
+                reentered = true;
+                ownedDuringLayout = window.graphicsPreviewBusy;
+                nestedCompleted = window.RenderGraphicsPreview().IsCompleted;
             }
         }
 

@@ -159,7 +159,7 @@ public partial class MainWindow: Window
 			if (e.Key != Key.Return)
 				return;
 			e.Handled = true;
-			if (ModConfiguration.TrySeed(row.SeedInput.Text, out _))
+			if (ModConfiguration.TrySeed(row.SeedInput.Text, out var _))
 				options.Focus();
 		};
 		UpdateModSeedControls(row, fallback);

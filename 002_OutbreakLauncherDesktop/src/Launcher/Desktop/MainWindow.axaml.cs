@@ -99,9 +99,18 @@ namespace Outbreak.Launcher.Desktop
         private string captureTarget;
         private readonly HashSet<Key> heldKeys;
         private IImage controllerArtwork;
+        // Where each PS2 control sits on the controller artwork, as fractions of its width and height.
+        private static readonly Dictionary<string, Point> ControllerAnchors = new()
+        {
+            ["Up"] = new(0.22, 0.34), ["Left"] = new(0.16, 0.43), ["Right"] = new(0.28, 0.43), ["Down"] = new(0.22, 0.52),
+            ["Triangle"] = new(0.78, 0.32), ["Square"] = new(0.71, 0.43), ["Circle"] = new(0.85, 0.43), ["Cross"] = new(0.78, 0.54),
+            ["L1"] = new(0.23, 0.1), ["L2"] = new(0.2, 0.03), ["R2"] = new(0.8, 0.03), ["R1"] = new(0.77, 0.1),
+            ["Select"] = new(0.41, 0.43), ["L3"] = new(0.36, 0.68), ["R3"] = new(0.64, 0.68), ["Start"] = new(0.59, 0.43),
+        };
         private string controllerArtworkRequest;
         private readonly Dictionary<string, TextBlock> bindingValues;
         private readonly Dictionary<string, Polyline> bindingLeaders;
+        private readonly Dictionary<string, Button> bindingButtons;
         private Image diagramImage;
         private string gameFontRequest;
         private bool gameFontLoaded;
@@ -116,6 +125,9 @@ namespace Outbreak.Launcher.Desktop
         private bool deletingCard;
         private MemoryCardOption cardToDelete;
         private bool modernCameraUpdating;
+        private CheatGroup[] cheatGroups;
+        private string cheatsGame;
+        private bool refreshingCheats;
         private string modsGame;
         private List<InstalledAssetPak> installedAssetPaks;
         private readonly List<ModRow> modRows;
@@ -124,6 +136,7 @@ namespace Outbreak.Launcher.Desktop
         private bool updatingModState;
         private bool deletingMod;
         private bool gameNavigationAvailable;
+        private static readonly string[] GamePages = { "Graphics", "Audio", "Controller", "Saves", "Coop", "Mods", "Cheats", "Developer" };
         private string currentPage;
         private bool pageTransition;
         private bool animatePage;
@@ -175,6 +188,8 @@ namespace Outbreak.Launcher.Desktop
         private Rect restoreBounds;
 
         private Size frameExtra;
+        // Resource keys that name a style class rather than a resource.
+        private static readonly HashSet<string> StyleKeys = new() { "Hint", "ModOption", "ModOptionsDropdown", "CoopGameChoice", "ControllerBindingButton" };
         private const uint WM_ENTERSIZEMOVE = 0x0231;
         private const uint WM_EXITSIZEMOVE = 0x0232;
     }

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Reo.Launcher.Core;
 using Outbreak.Launcher.Desktop.Controls;
 using Outbreak.Launcher.Desktop.Compatibility;
-using Outbreak.Launcher.Desktop.Icons;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -22,17 +20,6 @@ using System.Threading.Tasks;
 namespace Outbreak.Launcher.Desktop;
 public partial class MainWindow:Window
 {
- async void BrowseFile(object sender,RoutedEventArgs e)
- {
-  var target=((Control)sender).Tag.ToString();
-  var patterns=target==nameof(GamePaths.Exe)?ExecutablePatterns:target==nameof(GamePaths.Iso)?DiscImagePatterns:null;
-  var file=await StorageFiles.PickFileAsync(this,target,ExecutableFilter(target,patterns));
-  if(file is null)return;settings.PickerDirectory=Path.GetDirectoryName(file.Path.LocalPath);
-  if(target==nameof(GamePaths.Iso))settings.ConfiguredGameSource=file.Path.LocalPath;
-  else if(target==nameof(GamePaths.Exe))settings.ConfiguredExecutable=file.Path.LocalPath;
-  else settings.ConfiguredMemoryCardSource=file.Path.LocalPath;
-  settings.Save();RefreshGameUi();RefreshCheats();UpdateModState();RefreshReadyCheck();Status.Text=target==nameof(GamePaths.Iso)&&DiscImport.ImportReady(settings,settings.Game.Id)?"Game source selected. Game setup is still running in the background.":"Updated";
- }
  static string ExecutableFilter(string label,string patterns)=>OperatingSystem.IsWindows()?$"{label} ({patterns})|{patterns}":$"{label}|*";
  void UpdateSaves()
  {
@@ -51,11 +38,6 @@ public partial class MainWindow:Window
  void OpenSaves(object sender,RoutedEventArgs e)=>OpenFolder(settings.CardFolder(root));
  void OpenLogs(object sender,RoutedEventArgs e)=>OpenFolder(CurrentLogPath.Length>0?Path.GetDirectoryName(CurrentLogPath)!:game.Logs??Path.Combine(Settings.Home,"sessions"));
  static bool NativeGameRunning()=>Process.GetProcesses().Any(p=>p.ProcessName.StartsWith("reo_recomp",StringComparison.OrdinalIgnoreCase)||p.ProcessName=="reo_launcher_game");
- async void BackupSaves(object sender,RoutedEventArgs e)
- {
-  if(game.Running||updating||storageChanging||launching||cheatsBusy||NativeGameRunning()){Status.Text="Available while the launcher and runtime are closed.";return;}
-  backingUp=true;try{await (startupUpdate??Task.CompletedTask);}finally{backingUp=false;}if(closeAfterInitialization){Close();return;}settings=Settings.Load();RefreshGameUi();UpdateSaves();UpdateUi();
- }
  void OnClosing(object? sender,WindowClosingEventArgs e)
  {
   if(storageChanging){e.Cancel=true;Status.Text="Wait for the storage copy to finish, or cancel it in the progress window.";return;}

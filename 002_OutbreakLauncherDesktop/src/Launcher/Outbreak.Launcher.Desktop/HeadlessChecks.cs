@@ -113,14 +113,14 @@ static class HeadlessChecks
         Ensure(track.Orientation == Orientation.Horizontal && track.DecreaseButton.Bounds.Width > 0 && track.DecreaseButton.Bounds.Height > 0, "Slider fill track is not laid out horizontally.");
         Ensure(window.settings.MusicVolume == 37, "Audio slider does not reach shared settings.");
 
-        F<CheckBox>("FullscreenToggle").IsChecked = true;
+        F<CheckBox>("Fullscreen").IsChecked = true;
         Ensure(window.settings.Fullscreen && !F<ComboBox>("WindowSize").IsEnabled, "Fullscreen toggle does not update window controls.");
         F<ListBox>("GameCasePicker").SelectedIndex = 1;
         Ensure(window.settings.Game.Id == "file2" && F<ListBox>("GamePicker").SelectedIndex == 1, "Case and disc selectors lost synchronization.");
         F<ListBox>("GamePicker").SelectedIndex = 0; Ensure(window.settings.Game.Id == "file1" && F<ListBox>("GameCasePicker").SelectedIndex == 0, "Disc selection does not update the case.");
         F<ComboBox>("InternalResolution").SelectedIndex = 0;
         F<Slider>("MusicVolume").Value = 100;
-        F<CheckBox>("FullscreenToggle").IsChecked = false;
+        F<CheckBox>("Fullscreen").IsChecked = false;
         var installed = DiscImport.Ready(window.settings, "file1") || DiscImport.Ready(window.settings, "file2");
         Ensure(F<Button>("NavGraphics").IsEnabled == installed, "RC1 game pages must wait for an installed game.");
         F<Button>("NavSetup").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

@@ -18,7 +18,6 @@ using Avalonia.Styling;
 using Outbreak.Launcher.Desktop.Compatibility;
 using Outbreak.Launcher.Desktop.Controls;
 using Outbreak.Launcher.Desktop;
-using Outbreak.Launcher.Desktop.Storage;
 using SaveFileDialog=Outbreak.Launcher.Desktop.Compatibility.SaveFileDialog;
 using OpenFileDialog=Outbreak.Launcher.Desktop.Compatibility.OpenFileDialog;
 using OpenFolderDialog=Outbreak.Launcher.Desktop.Compatibility.OpenFolderDialog;
@@ -29,7 +28,7 @@ public partial class MainWindow:Window
 {
  async void BackupSaves(object sender,RoutedEventArgs e)
  {
-  if(launching||backingUp||updating)return;
+  if(launching||backingUp||updating||storageChanging)return;
   if(game.Running||NativeGameRunning()){Status.Text="Close the game before backing up memory cards.";return;}
   string folder=settings.CardFolder(root);
   if(!Directory.Exists(folder)||!Directory.EnumerateFiles(folder,"*",SearchOption.AllDirectories).Any()){Status.Text="No save files to back up yet.";return;}
@@ -38,7 +37,7 @@ public partial class MainWindow:Window
   backingUp=true;RefreshGameUi();RefreshCards();BackupButton.IsEnabled=false;
   try
   {
-   await Task.Run(()=>CardBackup.Create(folder,dialog.FileName!));
+   await Task.Run(()=>MemoryCards.Backup(folder,dialog.FileName!));
    Status.Text="Memory-card backup saved.";
   }
   catch(Exception error){Status.Text="Backup failed: "+error.Message;}
@@ -49,14 +48,15 @@ public partial class MainWindow:Window
   RefreshStorageUi();
   if(!ChooseStorageButton.IsEnabled)return;
   var picker=new OpenFolderDialog{Title="Choose a new or empty folder for launcher data",InitialDirectory=Path.GetDirectoryName(Settings.Home)??root};
-  if(await picker.ShowDialog(this)!=true||Path.GetFullPath(picker.FolderName!).Equals(Path.GetFullPath(Settings.Home),StringComparison.OrdinalIgnoreCase))return;
+  if(await picker.ShowDialog(this)!=true)return;
+  if(Path.GetFullPath(picker.FolderName!).Equals(Path.GetFullPath(Settings.Home),StringComparison.OrdinalIgnoreCase)){storageMessage="That folder is already in use.";RefreshStorageUi();return;}
   storageChanging=true;
   storageMessage=null;
   try
   {
    await StopBackgroundPreparation();
    settings.Save();
-   if(!await StorageProgressWindow.Run(this,"Change storage folder",(progress,cancellation)=>StorageMigration.Move(root,settings,picker.FolderName!,progress,cancellation)))
+   if(!await StorageProgressWindow.Run(this,"Change storage folder",(progress,cancellation)=>Storage.Select(root,Settings.Home,picker.FolderName!,progress,cancellation)))
    {
     storageMessage="Cancelled. Your current storage folder is unchanged.";
     return;
@@ -108,19 +108,25 @@ public partial class MainWindow:Window
    UpdateButton.IsEnabled=true;
   }
  }
+ async void UpdateClicked(object? sender,RoutedEventArgs e)
+ {
+  if(availableUpdate==null){await CheckForUpdates(false);return;}
+  if(!AppLayout.Packaged(root)){OpenExternal(ReleasesUrl);return;}
+  await CheckUpdates(false);
+ }
  async void BrowseFile(object? sender,RoutedEventArgs e)
  {
   if(updating||updateRestarting||launching||game.Running||backingUp)return;
   string tag=(string?)((Button)sender!).Tag!;
   if(tag=="iso"){ChooseIso();return;}
-  var dialog=new OpenFileDialog{Title="Choose game file"};
+  var dialog=new OpenFileDialog{Title="Choose game file",InitialDirectory=settings.PickerDirectory};
   dialog.Filter=tag=="exe"?ExecutableFilter("Executable","*.exe"):tag=="iso"?"Disc image (*.iso)|*.iso":"ELF file|*.*";
   dialog.CheckFileExists=true;
   if(await dialog.ShowDialog(this)!=true)return;
-  settings.SetFile(tag,dialog.FileName!);RefreshGameUi();SaveSettings(sender,e);
+  settings.SetFile(tag,dialog.FileName!);settings.PickerDirectory=Path.GetDirectoryName(dialog.FileName)!;RefreshGameUi();SaveSettings(sender,e);
   if(tag=="iso")await CheckSelectedDisc();
  }
- async Task UpdateRemovalTotal()
+ async Task EstimateRemoval()
  {
   int check=++removalEstimate;
   var targets=GameRemoval.Targets(root,settings,settings.Game.Id,RemoveSaves.IsChecked==true,RemoveTools.IsChecked==true);

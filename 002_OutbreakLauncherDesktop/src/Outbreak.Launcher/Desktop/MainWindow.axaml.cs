@@ -11,7 +11,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Interactivity;
-using Reo.Launcher.Core;
 using System.IO;
 using Outbreak.Launcher.Desktop.Compatibility;
 namespace Outbreak.Launcher.Desktop;
@@ -69,6 +68,9 @@ public partial class MainWindow : Window
         internal bool Missing;
         internal required string Edition;
         internal StackPanel? DeleteConfirmation;
+        internal Button? Delete;
+        internal Button? ConfirmDelete;
+        internal Button? CancelDelete;
     }
 
     /// <summary>A base address as offered in the host picker: what

@@ -77,7 +77,7 @@ public partial class MainWindow : Window
                 launchSettings.JoinSignupPort = settings.JoinSignupPort;
             }
             var importProgress = BeginDiscImport();
-            await game.Launch(root, launchSettings, controller, progress: importProgress, ct: importCancellation!.Token);
+            await game.Launch(root, launchSettings, controller, importProgress: importProgress, cancel: importCancellation!.Token);
             // Remember where the imported disc/PAK came from for next time.
             if (game.Imported is { } importedDisc)
             {
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task UpdateFirewallControl()
+    private async Task RefreshFirewallStatus()
     {
         if (OperatingSystem.IsWindows())
         {
@@ -165,7 +165,7 @@ public partial class MainWindow : Window
             Status.Text = "Nothing to remove.";
             return;
         }
-        var total = await Task.Run(() => targets.Sum(t => selectionCache.MeasureCached(t.Path)));
+        var total = await Task.Run(() => GameRemoval.Size(targets));
         var details = string.Join("\n", targets.Select(t => "• " + t.What).Distinct());
         var result = await MessageBox.Show(this,
             $"Remove {settings.Game.Name} from this {Computer}?\n\n{details}\n\n" +
@@ -178,7 +178,7 @@ public partial class MainWindow : Window
         RemoveGameButton.IsEnabled = false;
         Status.Text = "Removing game files...";
         await StopBackgroundPreparation();
-        var blocked = await Task.Run(() => GameRemoval.Remove(root, settings, settings.Game.Id, saves, hostTools));
+        var blocked = await Task.Run(() => GameRemoval.Remove(targets));
         settings.SetGameSource("");
         settings.SetImport("");
         backgroundRemoving = false;
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task StartServer()
+    private async Task StartHosting()
     {
         if (CoopUiDiagnostics)
         {

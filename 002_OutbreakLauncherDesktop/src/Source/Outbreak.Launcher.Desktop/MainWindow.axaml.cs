@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Outbreak.Launcher.Desktop.Compatibility;
 using TextBlock = Avalonia.Controls.TextBlock;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Outbreak.Launcher.Desktop
 {
@@ -27,7 +28,7 @@ namespace Outbreak.Launcher.Desktop
             Driver,
         }
 
-        private async Task StopHostingAsync()
+        private async Task StopHosting()
         {
             lanResponder?.Dispose();
             lanResponder = null;

@@ -441,38 +441,4 @@ public partial class MainWindow
         try { System.IO.Directory.CreateDirectory(Settings.Home); Process.Start(new ProcessStartInfo(Settings.Home) { UseShellExecute = true }); }
         catch (Exception error) { storageMessage = "Could not open the storage folder: " + error.GetBaseException().Message; RefreshStorageUi(); }
     }
-
-    async void ChangeStorageFolder(object? sender, RoutedEventArgs e)
-    {
-        try
-        {
-            var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
-            {
-                Title = "Choose launcher storage folder",
-                SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(Settings.Home)
-            });
-            if (folders.Count != 1 || folders[0].TryGetLocalPath() is not { } chosenHome) return;
-            string selectedHome = StoragePath.Normalize(chosenHome);
-            if (string.Equals(selectedHome, Settings.Home, StringComparison.OrdinalIgnoreCase))
-            { storageMessage = "That folder is already in use."; RefreshStorageUi(); return; }
-            if (await StoragePath.Validate(selectedHome) is { } problem)
-            { storageMessage = problem; RefreshStorageUi(); return; }
-
-            storageChanging = true;
-            storageMessage = "Copying launcher data. Keep this window open...";
-            RefreshStorageUi();
-            string oldHome = Settings.Home;
-            await Task.Run(() => StoragePath.CopyTree(oldHome, selectedHome));
-            settings.StorageHome = StoragePath.StoredValue(AppLayout.Packaged(root), AppLayout.DataHome(root), selectedHome, Directory.Exists(oldHome) ? oldHome : null);
-            settings.Save();
-            Process.Start(new ProcessStartInfo(Environment.ProcessPath!) { WorkingDirectory = Environment.CurrentDirectory, UseShellExecute = false });
-            Environment.Exit(0);
-        }
-        catch (Exception error)
-        {
-            storageChanging = false;
-            storageMessage = "Storage was not changed: " + error.GetBaseException().Message;
-            RefreshStorageUi();
-        }
-    }
 }

@@ -16,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Outbreak.Launcher.Desktop.Compatibility;
 using OpenFileDialog = Outbreak.Launcher.Desktop.Compatibility.OpenFileDialog;
+using Path = System.IO.Path;
 
 namespace Outbreak.Launcher.Desktop;
 
@@ -29,8 +30,21 @@ public partial class MainWindow : Window
 		foreach(var i in preparations)i.Cancel.Dispose(); backgroundPreparations.Clear(); backgroundKey="";
 	}
 	private void ReloadCheats(object? sender,RoutedEventArgs e){RefreshCheats();}
-	private sealed record VideoPreparation(CancellationTokenSource Cancel,Task<string[]> Work);
 	#region Cheats
+	private void RefreshCheats()
+	{
+		cheatsGame=settings.Game.Id;refreshingCheats=true;CheatList.Children.Clear();
+		try
+		{
+			cheatGroups=Cheats.Load(settings.Game.Id).ToArray();
+			CheatList.Children.Add(new CheckBox{Content="Enable cheats",IsChecked=settings.CheatsEnabled});
+			foreach(var group in cheatGroups)CheatList.Children.Add(new CheckBox{Content=group.Name,Tag=group.Id,IsEnabled=group.Supported,IsChecked=group.Supported&&settings.EnabledCheats.Contains(group.Id),Classes={"CheatOption"}});
+			foreach(var cheat in CheatList.Children.OfType<CheckBox>())cheat.IsCheckedChanged+=CheatToggled;
+		}
+		catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or InvalidDataException){cheatGroups=Array.Empty<CheatGroup>();Status.Text=ex.Message;}
+		finally{refreshingCheats=false;}
+		UpdateCheatLayout();UpdateCheatState();
+	}
 	private void UpdateCheatLayout()
 	{
 		bool compact=(ActualHeight>0?ActualHeight:Height)<760;
@@ -111,6 +125,7 @@ public partial class MainWindow : Window
 		}
 		controller.Configure(settings);
 		InitializeComponent();
+		LaunchButton.Click+=(_,_)=>OnLaunchClick();RemoveGameButton.Click+=(_,_)=>RemoveGame();
 		if(staticCapture)
 			foreach(Control view in new Control[]{GameCase1,GameCase2,GameDisc1,GameDisc2})
 			{if(view is Controls.GameCaseView gameCase)gameCase.Hold(true);else((Controls.GameDiscView)view).Hold(true);}

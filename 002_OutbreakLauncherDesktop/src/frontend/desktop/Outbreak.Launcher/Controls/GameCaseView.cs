@@ -14,6 +14,7 @@ using Avalonia.VisualTree;
 using Outbreak.Launcher.Desktop.Compatibility;
 using System;
 using System.Collections.Generic;
+using Vector = Avalonia.Vector;
 
 namespace Outbreak.Launcher.Desktop.Controls;
 
