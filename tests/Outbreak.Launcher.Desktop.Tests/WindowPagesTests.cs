@@ -1,0 +1,50 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
+
+namespace Outbreak.Launcher.Desktop.Tests;
+
+public sealed class WindowPagesTests
+{
+    static readonly string[] Pages = ["Play", "Graphics", "Audio", "Controller", "Saves", "Coop", "Mods", "Cheats", "Setup", "Launcher", "Logs", "Developer"];
+
+    // The launcher's App on the headless platform, drawing with Skia.
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
+        .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    [Fact]
+    public async Task TheWindowShowsEachPage()
+    {
+        var home = Directory.CreateTempSubdirectory("outbreak-window-").FullName;
+        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowPagesTests));
+        try
+        {
+            await session.Dispatch(async () =>
+            {
+                // As App.Start does: storage first, then the window with the program's arguments.
+                var root = PlatformPaths.FindRoot(AppContext.BaseDirectory);
+                Storage.Configure(root, home);
+                await Storage.Initialize(root);
+                var window = new MainWindow(["--data-home", home, "--static-capture"]);
+                window.Show();
+                Dispatcher.UIThread.RunJobs();
+                foreach (var page in Pages)
+                {
+                    window.ShowPage(page);
+                    Dispatcher.UIThread.RunJobs();
+                    Assert.All(Pages, other => Assert.Equal(other == page, window.FindControl<Control>("Page" + other)!.IsVisible));
+                    using var frame = window.CaptureRenderedFrame();
+                    Assert.NotNull(frame);
+                }
+                window.Close();
+                return true;
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            Storage.Close();
+            Directory.Delete(home, true);
+        }
+    }
+}
