@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Threading;
 
+[assembly: AvaloniaTestApplication(typeof(Outbreak.Launcher.Desktop.Tests.WindowPagesTests))]
+
 namespace Outbreak.Launcher.Desktop.Tests;
 
 public sealed class WindowPagesTests
@@ -17,7 +19,7 @@ public sealed class WindowPagesTests
     public async Task TheWindowShowsEachPage()
     {
         var home = Directory.CreateTempSubdirectory("outbreak-window-").FullName;
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowPagesTests));
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(WindowPagesTests).Assembly);
         try
         {
             await session.Dispatch(async () =>
