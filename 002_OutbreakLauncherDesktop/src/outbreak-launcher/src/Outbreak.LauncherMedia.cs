@@ -41,7 +41,7 @@ public partial class MainWindow : Window
 			foreach(var group in cheatGroups)CheatList.Children.Add(new CheckBox{Content=group.Name,Tag=group.Id,IsEnabled=group.Supported,IsChecked=group.Supported&&settings.EnabledCheats.Contains(group.Id),Classes={"CheatOption"}});
 			foreach(var cheat in CheatList.Children.OfType<CheckBox>())cheat.IsCheckedChanged+=CheatToggled;
 		}
-		catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or InvalidDataException){cheatGroups=Array.Empty<CheatGroup>();Status.Text=ex.Message;}
+		catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){cheatGroups=Array.Empty<CheatGroup>();Status.Text=ex.Message;}
 		finally{refreshingCheats=false;}
 		UpdateCheatLayout();UpdateCheatState();
 	}
