@@ -23,7 +23,15 @@ public sealed class GpuPreviewView : Control
     private PreviewRotation dragStart;
 
     public PreviewRotation Rotation { get; private set; } = Front;
-    public bool HasPresentedFrame { get; set; }
+    public bool HasPresentedFrame
+    {
+        get;
+        set
+        {
+            field = value;
+            InvalidateVisual();
+        }
+    }
     public event EventHandler? RotationChanged;
 
     /// <summary>The control's size in device pixels: the size a frame must have to show sharply.</summary>
@@ -48,7 +56,6 @@ public sealed class GpuPreviewView : Control
             for (int y = 0; y < frame.Height; y++)
                 Marshal.Copy(frame.Bgra, y * frame.Width * 4, target.Address + y * target.RowBytes, frame.Width * 4);
         HasPresentedFrame = true;
-        InvalidateVisual();
     }
 
     public override void Render(DrawingContext context)
