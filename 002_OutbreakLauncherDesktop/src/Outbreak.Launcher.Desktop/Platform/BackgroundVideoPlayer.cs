@@ -80,7 +80,7 @@ internal sealed class BackgroundVideoPlayer : IDisposable
         Stop();
     }
 
-    // Opens the next clip on the surface that is not showing.
+    // Opens the next clip when nothing is playing.
     private void Start()
     {
         if (suspended || disposed || clips.Length == 0 || surfaces.Any(surface => surface.MediaPath is not null))
