@@ -47,7 +47,7 @@ public static class Updates
         catch (JsonException error) { throw new IOException("The release server sent an invalid release list.", error); }
         if (releases is null) throw new IOException("The release server sent no release list.");
         return releases.Where(release => (prerelease || !release.Prerelease) && CompareReleaseTags(release.Tag, current) > 0)
-            .Aggregate((LauncherRelease?)null, (best, release) => best is null || CompareReleaseTags(release.Tag, best.Tag) > 0 ? release : best);
+            .MaxBy(release => release.Tag, Comparer<string>.Create(CompareReleaseTags));
     }
 
     static readonly Regex Tag = new(@"^v?(\d+\.\d+(?:\.\d+)?)(?:-([0-9A-Za-z.]+))?$");
