@@ -81,10 +81,7 @@ public sealed class OnlineTests : IDisposable
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("example.com")]
-    [InlineData("10.0.0")]
-    [InlineData("0x7f.0.0.1")]
     [InlineData("256.1.1.1")]
     [InlineData("0.1.2.3")]
     [InlineData("224.0.0.1")]

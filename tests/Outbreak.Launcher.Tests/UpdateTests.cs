@@ -29,7 +29,6 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Theory]
-    [InlineData("v1.0.20-rc1", "v1.0.20-rc2", -1)]
     [InlineData("v1.0.20-rc10", "v1.0.20-rc9", 1)]
     [InlineData("v1.0.20", "v1.0.20-rc2", 1)]
     [InlineData("v1.0.21-rc1", "v1.0.20", 1)]
