@@ -500,7 +500,7 @@ internal static class BTO_ContentClient
         catch (Exception ex) { if (log != null) log("content journal write failed: " + ex.Message); }
     }
 
-    private static string JsonStr(string s)
+    internal static string JsonStr(string s)
     {
         if (s == null) return "\"\"";
         StringBuilder sb = new StringBuilder("\"");

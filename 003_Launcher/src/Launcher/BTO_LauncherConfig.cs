@@ -61,17 +61,17 @@ internal sealed class BTO_LauncherConfig
         try
         {
             StringBuilder sb = new StringBuilder("{\n");
-            sb.Append("  \"gameDir\": ").Append(Quote(GameDir)).Append(",\n");
-            sb.Append("  \"hubUrl\": ").Append(Quote(HubUrl)).Append(",\n");
-            sb.Append("  \"channel\": ").Append(Quote(Channel)).Append(",\n");
-            sb.Append("  \"lang\": ").Append(Quote(Lang)).Append(",\n");
-            sb.Append("  \"theme\": ").Append(Quote(Theme)).Append(",\n");
+            sb.Append("  \"gameDir\": ").Append(BTO_ContentClient.JsonStr(GameDir)).Append(",\n");
+            sb.Append("  \"hubUrl\": ").Append(BTO_ContentClient.JsonStr(HubUrl)).Append(",\n");
+            sb.Append("  \"channel\": ").Append(BTO_ContentClient.JsonStr(Channel)).Append(",\n");
+            sb.Append("  \"lang\": ").Append(BTO_ContentClient.JsonStr(Lang)).Append(",\n");
+            sb.Append("  \"theme\": ").Append(BTO_ContentClient.JsonStr(Theme)).Append(",\n");
             sb.Append("  \"launchSteam\": ").Append(LaunchSteam ? "true" : "false").Append(",\n");
             sb.Append("  \"exclusiveFullscreen\": ").Append(ExclusiveFullscreen ? "true" : "false").Append(",\n");
             sb.Append("  \"lastSeenNewsId\": ").Append(LastSeenNewsId.ToString(CultureInfo.InvariantCulture)).Append(",\n");
             sb.Append("  \"linuxBannedRoots\": [");
             for (int i = 0; LinuxBannedRoots != null && i < LinuxBannedRoots.Count; i++)
-                sb.Append(i == 0 ? "" : ", ").Append(Quote(LinuxBannedRoots[i]));
+                sb.Append(i == 0 ? "" : ", ").Append(BTO_ContentClient.JsonStr(LinuxBannedRoots[i]));
             sb.Append("]\n}\n");
             string p = ConfigPath();
             File.WriteAllText(p + ".tmp", sb.ToString(), new UTF8Encoding(false));
@@ -79,18 +79,6 @@ internal sealed class BTO_LauncherConfig
             return null;
         }
         catch (Exception ex) { return ex.Message; }
-    }
-
-    private static string Quote(string s)
-    {
-        StringBuilder sb = new StringBuilder("\"");
-        foreach (char c in s ?? "")
-        {
-            if (c == '"' || c == '\\') sb.Append('\\').Append(c);
-            else if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
-            else sb.Append(c);
-        }
-        return sb.Append('"').ToString();
     }
 
     public static string NormalizeChannel(string s)
