@@ -771,7 +771,7 @@ internal static class BTO_ContentClient
         return (rel ?? "").Replace('\\', '/').Trim().TrimStart('/');
     }
 
-    private static bool RelUnderRoot(string rel, string root)
+    internal static bool RelUnderRoot(string rel, string root)
     {
         string p = RelSlash(rel);
         string r = RelSlash(root);

@@ -34,12 +34,7 @@ internal static class BTO_LauncherRemove
     private static bool HoldsOwned(string root, List<string> owned)
     {
         for (int i = 0; owned != null && i < owned.Count; i++)
-        {
-            string o = (owned[i] ?? "").Replace('\\', '/').Trim().Trim('/');
-            if (o.Length == 0) continue;
-            if (string.Equals(o, root, StringComparison.OrdinalIgnoreCase)
-                || o.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase)) return true;
-        }
+            if (BTO_ContentClient.RelUnderRoot(owned[i], root)) return true;
         return false;
     }
 }
