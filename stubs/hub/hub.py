@@ -1,9 +1,9 @@
 #!/usr/bin/env python3
 """Stand-in for the content launcher's content hub (CDN), for local runs and tests.
 
-Serves a hub folder (made by make_pack.py) over plain HTTP: GET and HEAD of files,
-404 for anything missing, and single byte ranges ("Range: bytes=N-" or "bytes=N-M"
-answered 206 with Content-Range), which the launcher uses to resume blob downloads.
+Serves a hub folder (made by make_pack.py) over plain HTTP: GET of files, 404 for
+anything missing, and "Range: bytes=N-" answered 206 with Content-Range, which the
+launcher uses to resume blob downloads.
 
     python3 hub.py HUBDIR [--port 8080] [--bind 127.0.0.1]
 
@@ -23,13 +23,7 @@ class Hub(BaseHTTPRequestHandler):
     def log_message(self, fmt, *args):
         sys.stderr.write("hub %s\n" % (fmt % args))
 
-    def do_HEAD(self):
-        self.serve(False)
-
     def do_GET(self):
-        self.serve(True)
-
-    def serve(self, body):
         rel = unquote(urlsplit(self.path).path).lstrip("/")
         path = os.path.realpath(os.path.join(self.root, rel))
         if not path.startswith(self.root + os.sep) or not os.path.isfile(path):
@@ -37,11 +31,10 @@ class Hub(BaseHTTPRequestHandler):
             return
         size = os.path.getsize(path)
         start, end, status = 0, size - 1, 200
-        m = re.fullmatch(r"bytes=(\d+)-(\d*)", self.headers.get("Range", "").strip())
+        m = re.fullmatch(r"bytes=(\d+)-", self.headers.get("Range", "").strip())
         if m:
             start = int(m.group(1))
-            end = min(int(m.group(2)), size - 1) if m.group(2) else size - 1
-            if start >= size or start > end:
+            if start >= size:
                 self.send_response(416)
                 self.send_header("Content-Range", "bytes */%d" % size)
                 self.send_header("Content-Length", "0")
@@ -55,8 +48,6 @@ class Hub(BaseHTTPRequestHandler):
         if status == 206:
             self.send_header("Content-Range", "bytes %d-%d/%d" % (start, end, size))
         self.end_headers()
-        if not body:
-            return
         with open(path, "rb") as f:
             f.seek(start)
             left = end - start + 1
