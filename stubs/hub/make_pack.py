@@ -9,7 +9,7 @@ Makes and signs one content revision in a hub folder:
   content/news.json, get/api.json   hub news and the launcher's self-update metadata
 
     python3 make_pack.py HUBDIR [--src DIR] [--revision N] [--channel test|stable]
-                                [--remove ROOT ...] [--key PEM]
+                                [--remove ROOT ...]
 
 --src DIR: every file under DIR, by its path relative to DIR (game-relative, e.g.
 Mods/zz_Overhaul/ModInfo.xml). Without it, a two-file pack Mods/zz_Overhaul is written.
@@ -55,7 +55,6 @@ def main():
     ap.add_argument("--revision", type=int)
     ap.add_argument("--channel", choices=["test", "stable"], default="test")
     ap.add_argument("--remove", action="append", default=[])
-    ap.add_argument("--key", default=os.path.join(HERE, "hub-signing-key.pem"))
     a = ap.parse_args()
 
     content = os.path.join(a.hub, "content", "stable" if a.channel == "stable" else "")
@@ -106,7 +105,7 @@ def main():
         "ownedRoots": sorted(owned), "linuxBannedRoots": [],
         "sets": [{"name": "core", "hash": set_sha, "url": set_url, "files": len(entries), "bytes": total}],
     })
-    with open(a.key, "rb") as f:
+    with open(os.path.join(HERE, "hub-signing-key.pem"), "rb") as f:
         key = serialization.load_pem_private_key(f.read(), None)
     with open(pointer + ".sig", "wb") as f:
         f.write(key.sign(latest, ec.ECDSA(hashes.SHA256())))
