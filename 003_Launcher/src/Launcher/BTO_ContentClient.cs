@@ -500,7 +500,7 @@ internal static class BTO_ContentClient
         catch (Exception ex) { if (log != null) log("content journal write failed: " + ex.Message); }
     }
 
-    private static string JsonStr(string s)
+    internal static string JsonStr(string s)
     {
         if (s == null) return "\"\"";
         StringBuilder sb = new StringBuilder("\"");
@@ -771,7 +771,7 @@ internal static class BTO_ContentClient
         return (rel ?? "").Replace('\\', '/').Trim().TrimStart('/');
     }
 
-    private static bool RelUnderRoot(string rel, string root)
+    internal static bool RelUnderRoot(string rel, string root)
     {
         string p = RelSlash(rel);
         string r = RelSlash(root);
