@@ -131,7 +131,7 @@ internal sealed class GameScenePreviewRenderer
         var (vx, vy) = Gradient(a.V, b.V, c.V);
         var (lx, ly) = Gradient(a.Light, b.Light, c.Light);
         float sign = MathF.Sign(area);
-        (Vertex, Vertex)[] edges = [(a, b), (b, c), (c, a)];
+        ReadOnlySpan<(Vertex, Vertex)> edges = [(a, b), (b, c), (c, a)];
         for (int y = top; y <= bottom; y++)
         {
             // The row's pixel centres inside all three edges.
