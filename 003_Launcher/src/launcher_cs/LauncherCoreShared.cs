@@ -206,10 +206,7 @@ internal static class LauncherSteamLinux {
 
   public static List<string> SteamRoots() {
     List<string> roots = new List<string>();
-    if(LauncherPlatform.IsWindows) {
-      AddDir(roots, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam"));
-      return roots;
-    }
+    if(LauncherPlatform.IsWindows) return roots;
     string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     if(string.IsNullOrEmpty(home)) return roots;
     AddDir(roots, Path.Combine(home, ".steam", "steam"));

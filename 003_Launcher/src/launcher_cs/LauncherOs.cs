@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Avalonia;
@@ -8,7 +9,17 @@ using Avalonia.Threading;
 internal static class LauncherOs {
   public static bool IsWindows { get { return LauncherPlatform.IsWindows; } }
 
-  public static string DetectGameDir() { return LauncherSteamLinux.DetectGameDir(); }
+  public static string DetectGameDir() {
+    if(!IsWindows) return LauncherSteamLinux.DetectGameDir();
+    string steam = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam");
+    List<string> libs = LauncherSteamLinux.SteamLibraries(steam);
+    libs.Insert(0, steam);
+    foreach(string lib in libs) {
+      string c = Path.Combine(lib, "steamapps", "common", LauncherSteamLinux.GameFolderName);
+      if(LauncherPlatform.HasGameExe(c)) return BTO_LauncherConfig.ResolveGameRoot(c);
+    }
+    return null;
+  }
 
   public static void OpenUrl(string url) {
     try {
