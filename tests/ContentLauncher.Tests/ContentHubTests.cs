@@ -104,6 +104,22 @@ public sealed class ContentHubTests : IDisposable
         Assert.False(File.Exists(Path.Combine(Game, "Mods", "zz_Overhaul", "ModInfo.xml")));
     }
 
+    [Fact]
+    public void CommandLinePullsOnlyIntoAGameFolder()
+    {
+        string hub = Publish(("Mods/zz_Overhaul/ModInfo.xml", "<xml/>"));
+        Directory.CreateDirectory(Path.Combine(Game, "Mods", "BTO_Hub"));
+        File.WriteAllText(Path.Combine(Game, "Mods", "BTO_Hub", "hub.json"), "{\"cdnUrl\": \"" + hub + "\"}");
+        string mod = Path.Combine(Game, "Mods", "zz_Overhaul", "ModInfo.xml");
+
+        Assert.Equal(2, LauncherCliHost.Main(["--game", Game]));
+        Assert.False(File.Exists(mod));
+
+        File.WriteAllText(Path.Combine(Game, "7DaysToDie.x86_64"), "");
+        Assert.Equal(0, LauncherCliHost.Main(["--game", Game]));
+        Assert.Equal("<xml/>", File.ReadAllText(mod));
+    }
+
     public void Dispose()
     {
         if (_hub != null) { try { _hub.Kill(); _hub.WaitForExit(); } catch (InvalidOperationException) { } _hub.Dispose(); }

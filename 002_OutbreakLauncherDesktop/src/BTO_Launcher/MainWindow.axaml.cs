@@ -52,12 +52,7 @@ namespace Outbreak.Launcher
                     _cfg.GameDir = detected;
             }
 
-            if (string.IsNullOrEmpty(UsableHub(_cfg.HubUrl)))
-            {
-                string fromDir = HubFromGameDir(_cfg.GameDir);
-                _cfg.HubUrl = !string.IsNullOrEmpty(UsableHub(fromDir)) ? fromDir : DefaultHub;
-            }
-
+            _cfg.HubUrl = FindHub(_cfg.HubUrl, _cfg.GameDir);
             _cfg.Normalize();
             Loc.Lang = _cfg.Lang;
             BTO_ContentClient.Channel = _cfg.Channel;
@@ -327,6 +322,14 @@ namespace Outbreak.Launcher
                     : File.Exists(Path.Combine(dir, "7DaysToDie.x86_64")) ? Loc.T("нативная") : "Proton";
                 if (summary != null) SetStatus(summary);
             });
+        }
+
+        /// The hub: launcher.json's, else the game's Mods/BTO_Hub/hub.json, else the fixed hub.
+        internal static string FindHub(string hubUrl, string gameDir)
+        {
+            if (!string.IsNullOrEmpty(UsableHub(hubUrl))) return hubUrl;
+            string fromDir = HubFromGameDir(gameDir);
+            return !string.IsNullOrEmpty(UsableHub(fromDir)) ? fromDir : DefaultHub;
         }
 
         private static string HubFromGameDir(string gameDir)
