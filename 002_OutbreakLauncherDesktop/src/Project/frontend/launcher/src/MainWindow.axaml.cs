@@ -79,13 +79,13 @@ public partial class MainWindow : Window
         updateActivity.IsVisible = true;
         try
         {
-            var result = await Task.Run(() => ReoUpdater.CheckAndInstall(root, quiet,
-                new Progress<ReoUpdater.UpdateProgress>(value =>
+            var progress = new Progress<ReoUpdater.UpdateProgress>(value =>
                 {
                     if (!IsLoaded) return;
                     if (double.IsFinite(value.Percent)) updateProgress.Value = Math.Clamp(value.Percent, 0, 100);
                     updateDetail.Text = value.Detail;
-                }), updateCancellation.Token));
+                });
+            var result = await Task.Run(() => ReoUpdater.CheckAndInstall(root, quiet, progress, updateCancellation.Token));
             if (!IsLoaded) return;
             if (staticCapture) return;
             Status.Text = result == null ? "Already up to date."
