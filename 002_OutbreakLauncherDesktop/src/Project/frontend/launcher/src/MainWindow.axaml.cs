@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         {
             using var document = JsonDocument.Parse(File.ReadAllText(args[itemIndex + 1]));
             Status.Text = success ? "Updated to " + document.RootElement.GetProperty("version").GetString()
-                : (document.RootElement.TryGetProperty("rollbackSucceeded", out var rollback)
+                : (document.RootElement.TryGetProperty("restored", out var rollback)
                     && rollback.GetBoolean()
                     ? "Update failed; previous installation kept. " : "Update failed. Check its backup and logs. ")
                     + document.RootElement.GetProperty("error").GetString();
