@@ -58,6 +58,8 @@ public sealed class ModTests : IDisposable
     [InlineData("\"durationMultiplier\":2", "\"durationMultiplier\":0", "Examine message timing needs a duration multiplier above 0 and at most 10.")]
     [InlineData("\"size\":4", "\"size\":3", "A mod patch writes 1, 2 or 4 bytes, not 3.")]
     [InlineData("3E8", "1FFFFFFFF", "A mod patch needs a hexadecimal address and a value of 4 bytes.")]
+    [InlineData("\"patches\":[", "\"patches\":null,\"list\":[", "The mod's patches are not a list of patches.")]
+    [InlineData("\"patches\":[", "\"patches\":[null,", "The mod's patches are not a list of patches.")]
     public void InvalidModsAreRefused(string from, string to, string message)
     {
         var error = Assert.Throws<IOException>(() => Mods.Import(Write("mod.json", Examine.Replace(from, to)), null, "file1"));

@@ -34,6 +34,7 @@ public static class Mods
         if (string.IsNullOrWhiteSpace(manifest.Name)) throw new IOException("The mod has no name.");
         if (!string.IsNullOrEmpty(manifest.ElfSha256) && !manifest.ElfSha256.Equals(DiscImport.ExpectedElf(game), StringComparison.OrdinalIgnoreCase))
             throw new IOException("This mod is made for another game executable.");
+        if (manifest.Patches is null || manifest.Patches.Contains(null!)) throw new IOException("The mod's patches are not a list of patches.");
         foreach (var patch in manifest.Patches) Cheats.Line(patch);
         if (manifest.ExamineMessages is not null) ValidateExamineMessages(manifest.ExamineMessages);
         if (manifest.ItemRandomizer?.Mode is { } items && items is not ("shuffle" or "global"))
