@@ -26,8 +26,10 @@ internal static class LauncherCliHost
             Console.WriteLine(args.Length > 1 ? Loc.F("--game не выглядит папкой игры: {0}", args[1]) : Loc.T("не найден gameDir (7DaysToDie.exe / 7DaysToDie.x86_64); укажи --game <папка игры>"));
             return 2;
         }
-        BTO_ContentClient.Channel = BTO_LauncherConfig.NormalizeChannel(cfg.Channel);
-        BTO_ContentClient.PullResult r = BTO_ContentClient.Pull(MainWindow.FindHub(cfg.HubUrl, game), game, null, Log, false, () => false);
+        cfg.HubUrl = MainWindow.FindHub(cfg.HubUrl, game);
+        cfg.Normalize();
+        BTO_ContentClient.Channel = cfg.Channel;
+        BTO_ContentClient.PullResult r = BTO_ContentClient.Pull(cfg.HubUrl, game, null, Log, false, () => false);
         Console.WriteLine(Loc.F("ревизия {0}: скачано {1}, применено {2}, отложено {3}, снято {4}, не вышло {5}", r.Revision, r.Downloaded, r.Applied, r.Deferred, r.Deleted, r.Failed));
         return r.Ok ? 0 : 1;
     }
