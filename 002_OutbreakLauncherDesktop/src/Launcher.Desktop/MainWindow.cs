@@ -282,11 +282,12 @@ public partial class MainWindow : Window
                 BorderBrush = selected ? (IBrush)FindResource("Accent")! : Brushes.Transparent,
             };
             AutomationProperties.SetName(button, $"Join {game.Name}'s game");
-            button.Click += (_, _) =>
+            button.Click += (_, e) =>
             {
                 var chosen = (LanDiscovery.Game)button.Tag!;
                 if (chosen.GameId != settings.Game.Id) return;
                 CoopHost.Text = chosen.Address;
+                OnlineSettingChanged(CoopHost, e);
             };
             FoundGames.Children.Add(button);
         }
