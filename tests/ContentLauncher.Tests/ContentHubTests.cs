@@ -78,6 +78,14 @@ public sealed class ContentHubTests : IDisposable
         var damaged = BTO_ContentClient.Verify(hub, Game, true, _log.Add, null, null);
         Assert.Equal(1, damaged.Mismatch);
         Assert.Contains("Mods/zz_Overhaul/Config/items.xml", damaged.Text);
+
+        // A .part that already holds the whole blob (a pause right after the last chunk) is taken, not range-requested past its end.
+        string sha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData("<configs/>"u8));
+        string blob = Directory.GetFiles(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, sha, SearchOption.AllDirectories).Single();
+        File.Move(blob, blob + ".part");
+        File.Delete(items);
+        Assert.True(Pull(hub).Ok, string.Join("\n", _log));
+        Assert.Equal("<configs/>", File.ReadAllText(items));
     }
 
     [Fact]
@@ -90,6 +98,10 @@ public sealed class ContentHubTests : IDisposable
         Assert.False(pull.Ran);
         Assert.Contains("latest.json signature rejected", _log);
         Assert.False(File.Exists(Path.Combine(Game, "Mods", "zz_Overhaul", "ModInfo.xml")));
+
+        File.Delete(Path.Combine(_dir, "hub", "content", "latest.json.sig"));
+        Assert.False(Pull(hub).Ran);
+        Assert.Contains("latest.json.sig missing", _log);
     }
 
     [Fact]

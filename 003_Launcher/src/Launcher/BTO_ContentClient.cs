@@ -207,7 +207,7 @@ internal static class BTO_ContentClient
             data = GetBytes(url, 1, log, true, out lastStatus);
             byte[] sig = GetBytes(url + ".sig", 1, log, true);
             if (data == null || data.Length == 0) continue;
-            if (sig == null || sig.Length == 0) { if (log != null) log("latest.json.sig missing"); continue; }
+            if (sig == null || sig.Length == 0) { if (log != null) log("latest.json.sig missing"); data = null; continue; }
             if (BTO_ContentSign.VerifyLatest(data, sig)) break;
             if (log != null) log("latest.json signature rejected");
             data = null;
@@ -648,7 +648,7 @@ internal static class BTO_ContentClient
             {
                 bool pausedMid = false;
                 HttpWebRequest req = NewRequest(url, 60000);
-                if (have > 0) req.AddRange(have);
+                if (have > 0 && have != e.N) req.AddRange(have);
                 using (WebResponse resp = req.GetResponse())
                 using (Stream s = resp.GetResponseStream())
                 {

@@ -17,11 +17,12 @@ internal class BTO_LauncherReport
         public string Error;
     }
 
-    // Windows: the zip goes to reports\ beside the launcher.
+    // Windows: the zip goes to reports\ beside the state, which is beside the launcher when that folder is writable.
     public static Result Build(string ver, string gameDir, string hub, string logsDir)
     {
-        Result r = Make(ver, gameDir, hub, logsDir, Path.Combine(BTO_LauncherPaths.BaseDir(), "reports"), null, null);
-        if (r.Error == null) r.Blurb = r.Id + Loc.T(" — коротко что случилось. Zip в reports\\ рядом с лончером.");
+        string root = Path.GetDirectoryName(BTO_LauncherPaths.DataDir());
+        Result r = Make(ver, gameDir, hub, logsDir, Path.Combine(root, "reports"), null, null);
+        if (r.Error == null) r.Blurb = r.Id + (root == BTO_LauncherPaths.BaseDir() ? Loc.T(" — коротко что случилось. Zip в reports\\ рядом с лончером.") : " — " + r.ZipPath);
         return r;
     }
 
