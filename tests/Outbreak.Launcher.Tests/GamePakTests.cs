@@ -62,4 +62,19 @@ public sealed class GamePakTests : IDisposable
         Assert.StartsWith("The game PAK is damaged: SYSTEM.CNF does not match its checksum.",
             Assert.Throws<InvalidDataException>(() => GamePaks.Verify(read, "file1", null, default)).Message);
     }
+
+    [Fact]
+    public void AmmoBoxesAreMergedFromBoxesThatAreNotTheFirstRoot()
+    {
+        // One object bank with roots tagged 100, 200 and 250, each with its own mesh; the merge adds the ammo boxes 201, 203, 209, 210 and 251.
+        static byte[] Words(params uint[] words) => words.SelectMany(BitConverter.GetBytes).ToArray();
+        static byte[] Chunk(uint type, uint count, params byte[][] entries) { var body = entries.SelectMany(e => e).ToArray(); return [.. Words(type, count, (uint)(12 + body.Length)), .. body]; }
+        static byte[] Node(uint id, uint tag) { var node = new byte[84]; Words(7, 0, 84, id, uint.MaxValue, uint.MaxValue, uint.MaxValue).CopyTo(node, 0); Words(id, tag).CopyTo(node, 76); return node; }
+        var amo = Chunk(1, 4, Chunk(0x20000, 0), Chunk(2, 3, Chunk(3, 0), Chunk(3, 0), Chunk(3, 0)), Chunk(9, 0), Chunk(10, 0));
+        var ahi = Chunk(3u << 30, 4, Chunk(0, 3, Words(0, 1, 2)), Node(0, 100), Node(1, 200), Node(2, 250));
+        byte[] bank = [.. "TEX\0"u8, .. Words(64, 0, 0), .. "AMO\0"u8, .. Words(64, (uint)amo.Length, 0), .. "AHI\0"u8, .. Words((uint)(64 + amo.Length), (uint)ahi.Length, 0), .. new byte[16], .. amo, .. ahi];
+
+        GlobalItemModels.Prepare(new() { [1] = bank }, folder);
+        Assert.True(File.Exists(Path.Combine(folder, "global-models", "OBJS01.NBD")));
+    }
 }

@@ -32,6 +32,7 @@ static class CompilerDownload
                     await using var output = File.Create(candidate);
                     await input.CopyToAsync(output, 1 << 18, cancel);
                     await output.FlushAsync(cancel);
+                    await output.DisposeAsync();
                     await Verify(candidate, bytes, sha256, cancel);
                     File.Move(candidate, destination, true);
                     progress?.Report(new(bytes, bytes, "Build tools ready", "Copying compiler"));
@@ -52,13 +53,15 @@ static class CompilerDownload
                     catch (Exception exception) when (exception is IOException or HttpRequestException &&
                         attempt < options.Retries && !cancel.IsCancellationRequested)
                         { last = exception; }
+                    catch (OperationCanceledException exception) when (!cancel.IsCancellationRequested)
+                        { last = exception; if (attempt >= options.Retries) break; }
                     progress?.Report(new((bytes / 45) * 43, bytes, "Reconnecting build tools download", "Downloading compiler"));
                     await Task.Delay(TimeSpan.FromSeconds(1 << attempt), cancel);
                 }
                 if (last != null) throw new IOException("Compiler download was interrupted. Relaunch to resume.", last);
             }
-            await Verify(candidate, bytes, sha256, cancel);
-            File.Move(candidate, destination, true);
+            await Verify(File.Exists(candidate) ? candidate : destination, bytes, sha256, cancel);
+            if (File.Exists(candidate)) File.Move(candidate, destination, true);
             progress?.Report(new(bytes, bytes, "Build tools ready", "Downloading compiler"));
         }
         catch (OperationCanceledException)
