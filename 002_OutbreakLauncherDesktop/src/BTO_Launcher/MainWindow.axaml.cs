@@ -88,6 +88,7 @@ namespace Outbreak.Launcher
 
             ChkExclusive.IsVisible = LauncherOs.IsWindows;
             ChkSteam.IsChecked = _cfg.LaunchSteam;
+            ChkExclusive.IsChecked = _cfg.ExclusiveFullscreen;
             SyncToggleStates();
             ChkSteam.Click += (a, b) =>
             {

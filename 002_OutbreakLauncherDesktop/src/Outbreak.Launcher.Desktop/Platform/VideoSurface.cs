@@ -91,7 +91,8 @@ public sealed partial class VideoSurface : Control, IDisposable
     {
         playing = false;
         clock.Stop();
-        resume = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (resume.Task.IsCompleted)
+            resume = new(TaskCreationOptions.RunContinuationsAsynchronously);
     }
 
     public void Close()

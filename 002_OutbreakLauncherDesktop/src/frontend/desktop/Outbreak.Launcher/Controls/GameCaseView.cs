@@ -1169,7 +1169,10 @@ public class GameCaseView : Control {
 
 	private SceneSurface Artwork(IImage? image, bool available, bool isSpine = false) {
 		if (image is null) {
-			var fallback = Fallback(isSpine, available);
+			if (!fallbacks.TryGetValue((isSpine, available, Edition), out var fallback)) {
+				fallbacks[(isSpine, available, Edition)] = fallback = Fallback(isSpine, available);
+			}
+
 			return new(Colors.White, fallback, false, false);
 		}
 
@@ -1209,6 +1212,7 @@ public class GameCaseView : Control {
 
 	private readonly List<CaseMesh> meshes = [];
 	private readonly Dictionary<(IImage, bool), IImage?> textures = [];
+	private readonly Dictionary<(bool, bool, int), IImage> fallbacks = [];
 	private readonly SceneSurface frontGlare = new(Colors.White, null, true, false);
 	private readonly SceneSurface backGlare = new(Colors.White, null, true, true);
 
