@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -48,5 +49,31 @@ public sealed class WindowPagesTests
             Storage.Close();
             Directory.Delete(home, true);
         }
+    }
+
+    // The background video: paused after it opens, even twice, it plays on to its end once Play is called.
+    [Fact]
+    public async Task BackgroundVideoPausedBeforePlayStillPlaysToItsEnd()
+    {
+        var folder = Directory.CreateTempSubdirectory("outbreak-video-").FullName;
+        var movie = Path.Combine(folder, "clip.avi");
+        using (var ffmpeg = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-y", "-f", "lavfi", "-i", "testsrc2=size=64x64:rate=10", "-t", "1", "-c:v", "mpeg4", movie]))
+            ffmpeg.WaitForExit();
+        var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(WindowPagesTests).Assembly);
+        await session.Dispatch(() =>
+        {
+            using var surface = new VideoSurface();
+            var ended = false;
+            surface.MediaEnded += (_, _) => ended = true;
+            void Run(double seconds) { var wait = Stopwatch.StartNew(); while (!ended && wait.Elapsed.TotalSeconds < seconds) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(10); } }
+            surface.Open(movie);
+            Run(0.5);
+            surface.Pause();
+            surface.Pause();
+            surface.Play();
+            Run(8);
+            Assert.True(ended);
+        }, CancellationToken.None);
+        Directory.Delete(folder, true);
     }
 }
