@@ -14,7 +14,7 @@ internal static class BTO_LauncherPaths
         return AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
     }
 
-    private static string Root()
+    internal static string Root()
     {
         if (_root == null)
             _root = LauncherPlatform.IsWindows && DirIsWritable(BaseDir()) ? BaseDir()

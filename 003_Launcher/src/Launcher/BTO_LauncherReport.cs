@@ -20,7 +20,7 @@ internal class BTO_LauncherReport
     // Windows: the zip goes to reports\ beside the state, which is beside the launcher when that folder is writable.
     public static Result Build(string ver, string gameDir, string hub, string logsDir)
     {
-        string root = Path.GetDirectoryName(BTO_LauncherPaths.DataDir());
+        string root = BTO_LauncherPaths.Root();
         Result r = Make(ver, gameDir, hub, logsDir, Path.Combine(root, "reports"), null, null);
         if (r.Error == null) r.Blurb = r.Id + (root == BTO_LauncherPaths.BaseDir() ? Loc.T(" — коротко что случилось. Zip в reports\\ рядом с лончером.") : " — " + r.ZipPath);
         return r;
