@@ -1,4 +1,4 @@
-// The namespaces that Desktop/src/MainWindow.cs uses without using directives of its own.
+// The namespaces that MainWindow.ModImport.cs uses without using directives of its own.
 global using Avalonia;
 global using Avalonia.Controls;
 global using Avalonia.Input;
