@@ -211,7 +211,7 @@ public partial class MainWindow : Window
 
     IntPtr SizeMoveHook(IntPtr hwnd, uint message, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        if (message is >= WM_ENTERSIZEMOVE and <= 0x232)
+        if (message is >= WM_ENTERSIZEMOVE and <= WM_EXITSIZEMOVE)
         {
             var held = message == WM_ENTERSIZEMOVE;
             backgroundPlayer?.Hold(held);
