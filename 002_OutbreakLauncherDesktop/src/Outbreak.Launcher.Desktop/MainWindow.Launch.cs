@@ -94,9 +94,9 @@ public partial class MainWindow : Window
             }
             previousRunning = true;
             // On macOS, hand keyboard focus to the game window.
-            if (OperatingSystem.IsMacOS() && game.Process is { } reoflowProcess)
+            if (OperatingSystem.IsMacOS() && game.Process is { } gameProcess)
             {
-                HandFocusToGame(reoflowProcess.Id);
+                HandFocusToGame(gameProcess.Id);
             }
             LaunchButton.Content = "Game running";
             UpdateRandomizerSeed();
