@@ -152,12 +152,12 @@ public partial class MainWindow : Window {
 
     private string CurrentLogPath {
         get {
-            var action = manualLog;
-            if (action is null) {
+            var path = manualLog;
+            if (path is null) {
                 if (LogSessionPicker.SelectedItem is not LogSession session) return "";
-                action = Path.Combine(session.Directory, LogStreamPicker.SelectedIndex == 1 ? "stdout.log" : "stderr.log");
+                path = Path.Combine(session.Directory, LogStreamPicker.SelectedIndex == 1 ? "stdout.log" : "stderr.log");
             }
-            return action;
+            return path;
         }
     }
 
