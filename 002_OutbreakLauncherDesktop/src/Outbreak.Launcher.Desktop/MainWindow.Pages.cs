@@ -53,7 +53,7 @@ public partial class MainWindow : Window
 	private void UpdateCheatState()
 	{
 		bool locked=game.Running||launching;
-		CheatControls.IsEnabled=!locked; var options=settings.ResolvedCoopMode!="offline"; CheatSessionNote.Visibility=locked||options?Visibility.Visible:Visibility.Collapsed;
+		CheatControls.IsEnabled=!locked; var coop=settings.ResolvedCoopMode!="offline"; CheatSessionNote.Visibility=locked||coop?Visibility.Visible:Visibility.Collapsed;
 		CheatSessionNote.Text=locked?"Stop the game to change cheats. Your selections are preserved.":"Unlock everything is available while hosting or joining co-op. Other cheats require Play alone.";
 		int count=cheatGroups.Count(g=>g.Supported&&settings.EnabledCheats.Contains(g.Id));
 		CheatSelectionState.Text=$"{count} selected";
