@@ -111,7 +111,7 @@ namespace Outbreak.Launcher.Desktop
         internal void CheckBackgroundVideoNavigation(string clip, Action<bool, string> check)
         {
             var wasRunning = timer.IsEnabled;
-            var wasBuildToolsEnabled = NavDeveloper.IsEnabled;
+            var wasDeveloperEnabled = NavDeveloper.IsEnabled;
             timer.Stop();
             NavDeveloper.IsEnabled = true;
             try
@@ -137,7 +137,7 @@ namespace Outbreak.Launcher.Desktop
             {
                 backgroundPlayer.Suspend(true);
                 backgroundPlayer.SetPlaylist(settings.Game.Id, Array.Empty<string>());
-                NavDeveloper.IsEnabled = wasBuildToolsEnabled;
+                NavDeveloper.IsEnabled = wasDeveloperEnabled;
                 if (wasRunning)
                     timer.Start();
             }
