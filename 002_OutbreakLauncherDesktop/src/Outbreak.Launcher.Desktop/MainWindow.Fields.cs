@@ -85,7 +85,7 @@ namespace Outbreak.Launcher.Desktop
         private CancellationTokenSource graphicsPreviewLoad;
         private DiscCheck discCheck;
         private bool checkingDisc;
-        private int removalEstimate;
+        private int removalEstimateVersion;
         private CancellationTokenSource importCancellation;
         private bool closeAfterImport;
         private bool refreshingOriginalAssetOptions;

@@ -128,11 +128,11 @@ public partial class MainWindow:Window
  }
  async Task EstimateRemoval()
  {
-  int check=++removalEstimate;
+  int version=++removalEstimateVersion;
   var targets=GameRemoval.Targets(root,settings,settings.Game.Id,RemoveSaves.IsChecked==true,RemoveTools.IsChecked==true);
   RemoveSize.Text="Measuring...";
   long bytes=await Task.Run(()=>targets.Sum(target=>new DirectoryInfo(target.Path).EnumerateFiles("*",SearchOption.AllDirectories).Sum(file=>file.Length)));
-  if(check!=removalEstimate)return;
+  if(version!=removalEstimateVersion)return;
   RemoveSize.Text=targets.Count==0?"Nothing to remove.":"Frees about "+Gigabytes(bytes)+".";
   RemoveGameButton.IsEnabled=targets.Count>0&&!updating&&!game.Running&&!launching&&!backingUp&&importCancellation==null;
  }
