@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             graphicsPreviewTimer.Stop();
             graphicsPreviewNextFrame = Stopwatch.GetTimestamp() + Stopwatch.Frequency * 16L / 1000L;
             long started = Stopwatch.GetTimestamp();
-            PreviewFrame frame = await Task.Run(() => graphicsPreviewEnvironment.Render(scene, options, seconds, width, height, yaw, pitch, zoom));
+            PreviewFrame frame = await Task.Run(() => graphicsPreviewRenderer.Render(scene, options, seconds, width, height, yaw, pitch, zoom));
             // Publish only the exact version that produced this frame.
             if (!GraphicsPreviewActive || scene != graphicsScene || version != graphicsPreviewVersion) return;
             GraphicsGpuView.Present(frame);

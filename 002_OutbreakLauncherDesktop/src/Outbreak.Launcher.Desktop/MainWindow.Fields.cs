@@ -60,7 +60,7 @@ namespace Outbreak.Launcher.Desktop
         private readonly Dictionary<string, IImage> backdropArtwork;
         private readonly DispatcherTimer graphicsPreviewTimer;
         private readonly Stopwatch graphicsPreviewClock;
-        private readonly GameScenePreviewRenderer graphicsPreviewEnvironment;
+        private readonly GameScenePreviewRenderer graphicsPreviewRenderer;
         private GamePreviewScene graphicsScene;
         private PreviewFrame graphicsPreviewFrame;
         private PreviewRenderOptions graphicsPreviewOptions;

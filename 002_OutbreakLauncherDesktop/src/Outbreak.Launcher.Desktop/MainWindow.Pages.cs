@@ -102,7 +102,7 @@ public partial class MainWindow : Window
 		controller=new Controller(null,null);game=new GameSession();
 		timer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(16)};
 		artworkLoadKey="";artworkLoadTask=Task.CompletedTask;backdropGame="";backdropArtwork=new Dictionary<string,IImage>();
-		graphicsPreviewTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(33)};graphicsPreviewClock=new Stopwatch();graphicsPreviewEnvironment=new GameScenePreviewRenderer();graphicsPreviewSource="";graphicsPreviewFrameIntervals=new Queue<double>();
+		graphicsPreviewTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(33)};graphicsPreviewClock=new Stopwatch();graphicsPreviewRenderer=new GameScenePreviewRenderer();graphicsPreviewSource="";graphicsPreviewFrameIntervals=new Queue<double>();
 		originalAssetFolders=new Dictionary<string,string>();removalUiEdition="";deviceFingerprint="";displayedDevice="";captureTarget="";
 		bindingButtons=new Dictionary<string,Button>();heldKeys=new HashSet<Key>();controllerArtworkRequest="";bindingValues=new Dictionary<string,TextBlock>();bindingLeaders=new Dictionary<string,Polyline>();
 		gameFontRequest="";lastLogPath="";lastLogLength=-1;modsGame="";installedAssetPaks=new List<InstalledAssetPak>();modRows=new List<ModRow>();expandedModOptions=new HashSet<string>();modSeedDrafts=new Dictionary<string,string>();
