@@ -49,7 +49,7 @@ public partial class MainWindow:Window
  {
   if(staticCapture)return;
   DetectGraphicsCard();ReportUpdateResult();
-  if(!args.Any(a=>a.StartsWith("--test-")||a=="--smoke-launch"||a=="--screenshot"||a=="--probe-controller")){CheckUpdates(true);DownloadArtworkAsync();}
+  if(!args.Any(a=>a.StartsWith("--test-")||a=="--smoke-launch"||a=="--screenshot"||a=="--probe-controller")){CheckAndInstallUpdate(true);DownloadArtworkAsync();}
   if(args.Contains("--preview-artwork-download"))DownloadArtworkAsync();
   if(settings.ResolvedCoopMode=="host"&&args.Length==0)await StartHosting();
   var screenshot=Array.IndexOf(args,"--screenshot");var page=Array.IndexOf(args,"--page");

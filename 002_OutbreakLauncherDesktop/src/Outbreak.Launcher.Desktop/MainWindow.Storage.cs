@@ -112,7 +112,7 @@ public partial class MainWindow:Window
  {
   if(availableUpdate==null){await CheckForUpdates(false);return;}
   if(!AppLayout.Packaged(root)){OpenExternal(ReleasesUrl);return;}
-  await CheckUpdates(false);
+  await CheckAndInstallUpdate(false);
  }
  async void BrowseFile(object? sender,RoutedEventArgs e)
  {

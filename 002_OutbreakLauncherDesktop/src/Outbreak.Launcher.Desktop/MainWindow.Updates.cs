@@ -62,10 +62,10 @@ public partial class MainWindow : Window
 
     async void CheckForUpdates(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        await CheckUpdates(false);
+        await CheckAndInstallUpdate(false);
     }
 
-    async Task CheckUpdates(bool quiet)
+    async Task CheckAndInstallUpdate(bool quiet)
     {
         if (updating) return;
         updating = true;
