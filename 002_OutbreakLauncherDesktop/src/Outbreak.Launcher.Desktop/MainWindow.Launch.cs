@@ -306,12 +306,12 @@ public partial class MainWindow : Window
                 }),
                 settings.Game.Id);
             // A loopback address means no network was found.
-            var lan = IPAddress.IsLoopback(IPAddress.Parse(hostedServer.Address));
-            HostStatus.Text = lan ? "Your game is open on this PC only" : "Your game is open for friends";
-            HostDetail.Text = lan
+            var loopback = IPAddress.IsLoopback(IPAddress.Parse(hostedServer.Address));
+            HostStatus.Text = loopback ? "Your game is open on this PC only" : "Your game is open for friends";
+            HostDetail.Text = loopback
                 ? "No network was found, so friends cannot join yet."
                 : "Press Play. Friends choose Join a game.";
-            CopyServerButton.IsEnabled = !lan;
+            CopyServerButton.IsEnabled = !loopback;
             // Remember this address as the game to join.
             if (settings.CoopHost != hostedServer.Address)
             {
