@@ -50,7 +50,7 @@ public partial class MainWindow : Window {
         var container = ControllerDiagram.ActualWidth;
         var width = Math.Min(440, container - 328);
         if (width < 120) return;
-        var height = width * 116 / 172;
+        var height = width * GameControllerArtwork.Height / GameControllerArtwork.Width;
         var left = (container - width) / 2;
         var top = 80;
         var artworkBottom = top + height;

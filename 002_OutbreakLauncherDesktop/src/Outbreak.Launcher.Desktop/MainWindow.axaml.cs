@@ -308,7 +308,7 @@ public partial class MainWindow
             var pixels = await Task.Run(() => GameControllerArtwork.LoadPixels(import, edition, false));
             if (controllerArtworkRequest != request || !IsLoaded) return;
             controllerArtwork = pixels == null ? null
-                : ArtworkLoader.FromBgra(pixels, 172, 116);
+                : ArtworkLoader.FromBgra(pixels, GameControllerArtwork.Width, GameControllerArtwork.Height);
         }
         catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
