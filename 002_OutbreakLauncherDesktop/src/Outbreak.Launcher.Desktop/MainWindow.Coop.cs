@@ -83,7 +83,7 @@ public partial class MainWindow : Window
 
     void ResetPorts(object? sender, RoutedEventArgs e)
     {
-        SignupPortBox.Text = 10128.ToString();
+        SignupPortBox.Text = AutomaticAccount.DefaultSignupPort.ToString();
         GamePortBox.Text = 9091.ToString();
         PortsChanged(sender, e);
     }
