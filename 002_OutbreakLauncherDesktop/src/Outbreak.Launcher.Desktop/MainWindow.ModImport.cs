@@ -372,7 +372,7 @@ public partial class MainWindow: Window
 
 	void UpdateNavigationAvailability(bool installed)
 	{
-		var wasAvailable = gameNavigationAvailable && !installed;
+		var becameUnavailable = gameNavigationAvailable && !installed;
 		gameNavigationAvailable = installed;
 		foreach (var name in GamePages)
 		{
@@ -381,7 +381,7 @@ public partial class MainWindow: Window
 			Avalonia.Automation.AutomationProperties.SetHelpText(button,
 				installed ? "" : "Install a game in Game files to use this section.");
 		}
-		if (wasAvailable && Array.Exists(GamePages, page => page == currentPage))
+		if (becameUnavailable && Array.Exists(GamePages, page => page == currentPage))
 		{
 			ShowPage("Play");
 			NavPlay.Focus();
