@@ -537,9 +537,9 @@ public class GameCaseView : Control {
 				depth += SeamDepth;
 			}
 
-			if (p.X >= CaseWidth - 1e-9 && Math.Abs(z) < 0.034) {
-				var ramp = Math.Clamp((0.315 - Math.Abs(p.Y)) / 0.015, 0, 1);
-				depth += 0.037 * Math.Sqrt(1 - z * z / (0.034 * 0.034)) * ramp * ramp * (3 - 2 * ramp);
+			if (p.X >= CaseWidth - 1e-9 && Math.Abs(z) < NotchHalfHeight) {
+				var ramp = Math.Clamp((NotchHalfLength - Math.Abs(p.Y)) / NotchRamp, 0, 1);
+				depth += NotchDepth * Math.Sqrt(1 - z * z / (NotchHalfHeight * NotchHalfHeight)) * ramp * ramp * (3 - 2 * ramp);
 			}
 
 			return new(p.X - normals[i].X * depth, p.Y - normals[i].Y * depth, z);
@@ -603,8 +603,7 @@ public class GameCaseView : Control {
 	}
 
 	private static double[] BuildRingDepths() {
-		var seam = 0.006;
-		double[] half = [seam, 0.022, 0.034, 0.046, 0.059, 0.066, CaseDepth];
+		double[] half = [SeamHalfWidth, 0.022, 0.034, 0.046, 0.059, 0.066, CaseDepth];
 		return half.Reverse().Append(0).Concat(half.Select(z => -z)).ToArray();
 	}
 
@@ -621,7 +620,7 @@ public class GameCaseView : Control {
 			}
 		}
 
-		foreach (var y in new[] { -0.315, -0.30, -0.15, 0, 0.15, 0.30, 0.315 }) {
+		foreach (var y in new[] { -NotchHalfLength, -0.30, -0.15, 0, 0.15, 0.30, NotchHalfLength }) {
 			points.Add(new(CaseWidth, y));
 		}
 
