@@ -91,12 +91,12 @@ public class GameCaseView : Control {
 			Matrix4x4.CreateRotationY((float) (turn * Math.PI / 180));
 		var spotlightAmount = (float) Math.Clamp(SpotlightLevel, 0, 1);
 
-		Vector2 Air(Vector3 point) {
+		Vector2 Project(Vector3 point) {
 			var inverse = 1f / (distance - point.Z);
 			return new(width / 2f + point.X * focal * inverse, height / 2f - (point.Y - 0.02f) * focal * inverse);
 		}
 
-		RenderFloor(rotation, spotlightAmount, width, height, Air);
+		RenderFloor(rotation, spotlightAmount, width, height, Project);
 		var lamp = new Vector3(0, 5, 4);
 		var lampAxis = Vector3.Normalize(new Vector3(0, -5, -4));
 		var innerCos = MathF.Cos(0.122173056f);
@@ -112,13 +112,13 @@ public class GameCaseView : Control {
 		var caseUp = Vector3.Normalize(Vector3.TransformNormal(Vector3.UnitY, rotation));
 		Vector3 TransformPoint(Point3D p) => Vector3.Transform(p.Vector, rotation);
 		Vertex Lit(Vector3 point, Point uv, CaseMesh mesh, Vector3 normal) {
-			var projected = Air(point);
+			var projected = Project(point);
 			var viewer = Vector3.Normalize(camera - point);
 			var lightDirection = Vector3.Normalize(lamp - point);
 			var spot = Math.Clamp((Vector3.Dot(-lightDirection, lampAxis) - outerCos) / (innerCos - outerCos), 0f, 1f);
 			var fill = Math.Max(0f, Vector3.Dot(normal, fillDirection));
-			var point_ = Math.Max(0f, Vector3.Dot(normal, lightDirection));
-			var light = Vector3.Clamp(ambient + fillColor * fill + lampColor * (spot * point_), Vector3.Zero, Vector3.One);
+			var diffuse = Math.Max(0f, Vector3.Dot(normal, lightDirection));
+			var light = Vector3.Clamp(ambient + fillColor * fill + lampColor * (spot * diffuse), Vector3.Zero, Vector3.One);
 			var specular = Vector3.Zero;
 			if (mesh.Specular) {
 				if (fill > 0) {
@@ -126,7 +126,7 @@ public class GameCaseView : Control {
 						MathF.Pow(Math.Max(0f, Vector3.Dot(normal, Vector3.Normalize(fillDirection + viewer))), 48);
 				}
 
-				if (point_ > 0 && spot > 0) {
+				if (diffuse > 0 && spot > 0) {
 					specular += lampColor *
 						(spot * MathF.Pow(Math.Max(0f, Vector3.Dot(normal, Vector3.Normalize(lightDirection + viewer))), 48));
 				}
