@@ -299,18 +299,18 @@ public class GameCaseView : Control {
 
 	private void RenderFloor(Matrix4x4 rotation, float level, int width, int height, Func<Vector3, Vector2> project) {
 		var deviceScale = width / Math.Max(1, Bounds.Width);
-		var top = project(new(0, (float) Ground, 0));
+		var floorCenter = project(new(0, (float) Ground, 0));
 		var fieldScale = project(new((float) CaseWidth, (float) Ground, 0)).X -
 			project(new(-(float) CaseWidth, (float) Ground, 0)).X;
-		var key = (width, height, top.X, top.Y, fieldScale);
+		var key = (width, height, floorCenter.X, floorCenter.Y, fieldScale);
 		if (key != floorKey || poolMask.Length != width * height) {
 			floorKey = key;
 			poolMask = new float[width * height];
 			contactMask = new float[width * height];
 			floorLayer = new float[width * height];
-			Ellipse(poolMask, width, height, top, fieldScale * 1.1f, fieldScale * 0.25f, 72 / 255f,
+			Ellipse(poolMask, width, height, floorCenter, fieldScale * 1.1f, fieldScale * 0.25f, 72 / 255f,
 				(float) (10 * deviceScale));
-			Ellipse(contactMask, width, height, top, fieldScale * 0.55f, Math.Max(10 * (float) deviceScale, fieldScale * 0.18f) / 2,
+			Ellipse(contactMask, width, height, floorCenter, fieldScale * 0.55f, Math.Max(10 * (float) deviceScale, fieldScale * 0.18f) / 2,
 				240 / 255f, (float) (8 * deviceScale));
 		}
 
@@ -379,10 +379,10 @@ public class GameCaseView : Control {
 		var maxX = hull.Max(p => p.X);
 		var left = Math.Clamp((int) (minX - halo * 2) - 1, 0, width - 1);
 		var right = Math.Clamp((int) (maxX + halo * 2) + 1, 0, width - 1);
-		var top_ = Math.Clamp((int) (minY - halo * 2) - 1, 0, height - 1);
+		var top = Math.Clamp((int) (minY - halo * 2) - 1, 0, height - 1);
 		var bottom = Math.Clamp((int) (maxY + halo * 2) + 1, 0, height - 1);
 		var layer = floorLayer;
-		for (var y = top_; y <= bottom; y++) {
+		for (var y = top; y <= bottom; y++) {
 			Array.Clear(layer, y * width + left, right - left + 1);
 		}
 
@@ -407,8 +407,8 @@ public class GameCaseView : Control {
 			}
 		}
 
-		Blur(layer, width, height, halo, left, top_, right, bottom);
-		for (var y = top_; y <= bottom; y++) {
+		Blur(layer, width, height, halo, left, top, right, bottom);
+		for (var y = top; y <= bottom; y++) {
 			for (var x = left; x <= right; x++) {
 				var i = y * width + x;
 				if (layer[i] > 0) {
