@@ -33,7 +33,7 @@ public class GameCaseView : Control {
 	private const double NotchHalfHeight = 0.034;
 
 	private static readonly Vector3 Ivory = new(0.9529412f, 0.9254902f, 0.8745098f);
-	private static readonly double Tan = Math.Tan(17d * Math.PI / 180);
+	private static readonly double HalfFieldOfViewTan = Math.Tan(FieldOfView * Math.PI / 360);
 
 	private static readonly (double, double)[] SideProfile = [
 		(0.0, 0.0), (0.040, 0.0), (0.051, 0.005), (0.059, 0.014), (0.065, 0.025), (0.0685, 0.035), (CaseDepth, 0.045)
@@ -84,7 +84,7 @@ public class GameCaseView : Control {
 		Array.Clear(alpha);
 		Array.Clear(depths);
 		var distance = (float) CameraDistance(Bounds.Width, Bounds.Height);
-		var focal = (float) (width / (2 * Tan));
+		var focal = (float) (width / (2 * HalfFieldOfViewTan));
 		var camera = new Vector3(0, 0.02f, distance);
 		var rotation =
 			Matrix4x4.CreateRotationX((float) (tilt * Math.PI / 180)) *
