@@ -57,18 +57,17 @@ public static class ViewProperties
             }
             set
             {
-                var is_hidden = hidden.TryGetValue(control, out var original_hit_testing);
-                if(value == Visibility.Hidden && !is_hidden)
+                var isHidden = hidden.TryGetValue(control, out var hitTestVisible);
+                if(value == Visibility.Hidden && !isHidden)
                 {
                     hidden.Add(control, control.IsHitTestVisible);
                     control.IsHitTestVisible = false;
                     control.Opacity = 0;
                 }
-                else if(value != Visibility.Hidden && is_hidden)
+                else if(value != Visibility.Hidden && isHidden)
                 {
-                    hidden.TryGetValue(control, out var remembered);
                     hidden.Remove(control);
-                    control.IsHitTestVisible = (bool)remembered!;
+                    control.IsHitTestVisible = (bool)hitTestVisible!;
                     control.ClearValue(Visual.OpacityProperty);
                 }
                 control.IsVisible = value != Visibility.Collapsed;
