@@ -42,8 +42,8 @@ static class ArtworkLoader {
                             [0, 0, side, height], [side, 0, spineWidth, height]);
                     }
 
-                    bool Valid(int[]? point) => point is { Length: 4 } && point.All(v => v >= 0)
-                        && point[2] > 0 && point[3] > 0 && point[0] + (long)point[2] <= width && point[1] + (long)point[3] <= height;
+                    bool Valid(int[]? rect) => rect is { Length: 4 } && rect.All(v => v >= 0)
+                        && rect[2] > 0 && rect[3] > 0 && rect[0] + (long)rect[2] <= width && rect[1] + (long)rect[3] <= height;
                     if (layout is not null && Valid(layout.Front) && Valid(layout.Back) && Valid(layout.Spine))
                         return new(
                             CropPixels(decoded, new(layout.Front![0], layout.Front[1], layout.Front[2], layout.Front[3])),
@@ -147,8 +147,8 @@ static class ArtworkLoader {
         var top = (int)(height * 0.14);
         var cropHeight = Math.Max(1, (int)(height * 0.72));
         var crop = new RenderTargetBitmap(new(Math.Max(1, (int)width), cropHeight), new(96, 96));
-        using (var crop_context = crop.CreateDrawingContext())
-            crop_context.DrawImage(image, new Rect(0, top, width, cropHeight), new Rect(0, 0, width, cropHeight));
+        using (var context = crop.CreateDrawingContext())
+            context.DrawImage(image, new Rect(0, top, width, cropHeight), new Rect(0, 0, width, cropHeight));
         return crop;
     }
 
