@@ -98,8 +98,7 @@ public sealed class App : Application
                     return;
                 }
             }
-            string installedRoot = root;
-            if (AppLayout.Packaged(installedRoot) && Updates.InstallationBusy(installedRoot))
+            if (AppLayout.Packaged(root) && Updates.InstallationBusy(root))
             {
                 await MessageBox.Show(null, "An update is being installed. The launcher will restart when it is ready.",
                     "RE: Outbreak", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
@@ -111,7 +110,7 @@ public sealed class App : Application
                 arg is "--smoke-launch" or "--screenshot" or "--probe-controller");
             try
             {
-                await Storage.Initialize(installedRoot, migrate, null, CancellationToken.None, !diagnostic);
+                await Storage.Initialize(root, migrate, null, CancellationToken.None, !diagnostic);
             }
             catch (IOException) when (!diagnostic && StorageLockHeld())
             {
