@@ -209,8 +209,7 @@ static class HeadlessChecks
             surface.Open(movie); surface.Play();
             var wait = Stopwatch.StartNew();
             while (!opened && wait.Elapsed.TotalSeconds < 15) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(10); }
-            var played = opened ? 3 : 0;
-            Ensure(played >= 3 && surface.HasVideo, "Background-video worker did not decode frames.");
+            Ensure(opened && surface.HasVideo, "Background-video worker did not decode frames.");
             Ensure(surface.NaturalDuration is { } duration && Math.Abs(duration.TotalSeconds - 1) < 0.2, "Background video duration was not read.");
             surface.Pause();
             var paused = surface.Position.TotalSeconds;
