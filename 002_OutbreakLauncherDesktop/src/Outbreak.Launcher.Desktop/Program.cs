@@ -13,7 +13,7 @@ internal static class Program
         {
             try
             {
-                // Offline diagnostic entrypoint. It never launches or contacts the game game.
+                // Offline diagnostic entrypoint. It never launches or contacts the game.
                 SlowdownAnalyzer.Write(analyzePath);
                 return 0;
             }
@@ -29,7 +29,7 @@ internal static class Program
         {
             try
             {
-                // Offline diagnostic entrypoint. It never launches or contacts the game game.
+                // Offline diagnostic entrypoint. It never launches or contacts the game.
                 SlowdownTrace.Analyze(analyzeTracePath);
                 return 0;
             }
