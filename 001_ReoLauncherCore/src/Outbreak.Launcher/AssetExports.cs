@@ -40,19 +40,19 @@ public static partial class AssetExports {
   Require(new DriveInfo(Path.GetPathRoot(parent)!).AvailableFreeSpace>=space,$"Original asset export needs up to {space/1073741824.0:0.00} GB of free space. Game data is already imported.");
   var staging=Path.Combine(parent,".export-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(staging);
   var names=new List<string>();var streams=new Dictionary<string,FileStream>();
-  var report=System.Diagnostics.Stopwatch.StartNew();long done=0;
-  void report2(string stage,string file,long completed,long size,bool force=false){if(force||report.ElapsedMilliseconds>=100){progress?.Report(new(completed,size,file,stage));report.Restart();}}
+  var reportClock=System.Diagnostics.Stopwatch.StartNew();long done=0;
+  void ReportProgress(string stage,string file,long completed,long size,bool force=false){if(force||reportClock.ElapsedMilliseconds>=100){progress?.Report(new(completed,size,file,stage));reportClock.Restart();}}
   try{foreach(var archive in archives)streams.Add(archive.File,File.OpenRead(Path.Combine(data,archive.File)));
    var byPath=index.Entries.ToDictionary(e=>e.Path,StringComparer.Ordinal);
    var planned=new List<Planned>(entries.Count);foreach(var entry in entries){cancel.ThrowIfCancellationRequested();planned.Add(new(entry,FileName(entry,byPath),"assets"));}
    var packs=new List<(string file,List<OriginalAssetEntry> entries)>();var buffer=new byte[1024*1024];
-   report2("Exporting original assets","Writing .pak files",0,originalBytes,true);
+   ReportProgress("Exporting original assets","Writing .pak files",0,originalBytes,true);
    foreach(var groupPack in planned.GroupBy(p=>p.Group).OrderBy(g=>g.Key,StringComparer.Ordinal)){
     var file="original-"+groupPack.Key+".pak";var temp=Path.Combine(staging,file);names.Add(temp);var exported=new List<OriginalAssetEntry>();
     using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write))using(var writer=new ZipArchive(output,ZipArchiveMode.Create)){
      foreach(var item in groupPack){cancel.ThrowIfCancellationRequested();var container=streams[item.Entry.Path.Split('/')[0]];container.Position=item.Entry.Offset;
       using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);using var dest=writer.CreateEntry(item.File,CompressionLevel.Fastest).Open();
-      var left=item.Entry.Size;while(left>0){cancel.ThrowIfCancellationRequested();int read=container.Read(buffer,0,(int)Math.Min(buffer.Length,left));Require(read>0,"Truncated original asset: "+item.Entry.Path);dest.Write(buffer,0,read);hash.AppendData(buffer,0,read);left-=read;done+=read;report2("Exporting original assets",file+" · "+item.Entry.Name,done,originalBytes,false);}
+      var left=item.Entry.Size;while(left>0){cancel.ThrowIfCancellationRequested();int read=container.Read(buffer,0,(int)Math.Min(buffer.Length,left));Require(read>0,"Truncated original asset: "+item.Entry.Path);dest.Write(buffer,0,read);hash.AppendData(buffer,0,read);left-=read;done+=read;ReportProgress("Exporting original assets",file+" · "+item.Entry.Name,done,originalBytes,false);}
       exported.Add(new(item.Entry.Path,item.File,item.Entry.Name,item.Entry.Size,Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant(),item.Entry.Offset));
      }
      WriteJson(writer,ReferenceHeader,new{format=1,kind="original-assets",game,elf,grouping="single",group=groupPack.Key,assets="assets.json",strings=suppliedIndex==null?"executable-strings/string-reference.json":null});
@@ -64,11 +64,11 @@ public static partial class AssetExports {
     }
     packs.Add((file,exported));
    }
-   done=0;report2("Verifying original asset packs","Checking exported files",0,originalBytes,true);
+   done=0;ReportProgress("Verifying original asset packs","Checking exported files",0,originalBytes,true);
    foreach(var pack in packs){using var zip=ZipFile.OpenRead(Path.Combine(staging,pack.file));
     Require(zip.Entries.Count>=pack.entries.Count+2,"Incomplete original asset pack.");
     foreach(var item in pack.entries){cancel.ThrowIfCancellationRequested();var rec=zip.GetEntry(item.File);Require(rec!=null&&rec.Length==item.Bytes,"Exported asset size differs: "+item.Path);
-     using var source=rec!.Open();using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);int read;long seen=0;while((read=source.Read(buffer,0,buffer.Length))>0){cancel.ThrowIfCancellationRequested();seen+=read;Require(seen<=item.Bytes,"Exported asset exceeds its declared size.");hash.AppendData(buffer,0,read);done+=read;report2("Verifying original asset packs",pack.file+" · "+item.Name,done,originalBytes,false);}
+     using var source=rec!.Open();using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);int read;long seen=0;while((read=source.Read(buffer,0,buffer.Length))>0){cancel.ThrowIfCancellationRequested();seen+=read;Require(seen<=item.Bytes,"Exported asset exceeds its declared size.");hash.AppendData(buffer,0,read);done+=read;ReportProgress("Verifying original asset packs",pack.file+" · "+item.Name,done,originalBytes,false);}
      Require(seen==item.Bytes&&Convert.ToHexString(hash.GetHashAndReset()).Equals(item.Sha256,StringComparison.OrdinalIgnoreCase),"Exported asset hash differs: "+item.Path);
     }
    }
@@ -79,9 +79,9 @@ public static partial class AssetExports {
    // Packs hold more than their payloads, so the checksum stage measures
    // its total from the files on disk.
    long finalBytes=packs.Sum(p=>new FileInfo(Path.Combine(staging,p.file)).Length);
-   done=0;report2("Checking export files","Recording pack checksums",0,finalBytes,true);
+   done=0;ReportProgress("Checking export files","Recording pack checksums",0,finalBytes,true);
    var finalPacks=new List<OriginalAssetPack>();
-   foreach(var pack in packs){var file=new FileInfo(Path.Combine(staging,pack.file));using var source=file.OpenRead();using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);int read;while((read=source.Read(buffer,0,buffer.Length))>0){cancel.ThrowIfCancellationRequested();hash.AppendData(buffer,0,read);done+=read;report2("Checking export files",pack.file,done,finalBytes,false);}
+   foreach(var pack in packs){var file=new FileInfo(Path.Combine(staging,pack.file));using var source=file.OpenRead();using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);int read;while((read=source.Read(buffer,0,buffer.Length))>0){cancel.ThrowIfCancellationRequested();hash.AppendData(buffer,0,read);done+=read;ReportProgress("Checking export files",pack.file,done,finalBytes,false);}
     finalPacks.Add(new(pack.file,pack.entries.Count,pack.entries.Sum(e=>e.Bytes),file.Length,file.LastWriteTimeUtc.Ticks,Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant()));}
    Require(Snapshot(data,game).SequenceEqual(archives),"Imported archives changed during export; retry.");
    cancel.ThrowIfCancellationRequested();
@@ -95,7 +95,7 @@ public static partial class AssetExports {
    var pointer=Path.Combine(parent,"single.json");var pointerTemp=pointer+"."+Guid.NewGuid().ToString("N")+".tmp";
    try{File.WriteAllText(pointerTemp,JsonSerializer.Serialize(new Pointer(1,folderName),Json));File.Move(pointerTemp,pointer,true);}
    finally{if(File.Exists(pointerTemp))File.Delete(pointerTemp);}
-   report2("Original assets exported",final,1,1,true);
+   ReportProgress("Original assets exported",final,1,1,true);
    return new(final,total,originalBytes,false);
   }finally{foreach(var s in streams.Values)s.Dispose();
    if(Directory.Exists(staging)&&Path.GetDirectoryName(Path.GetFullPath(staging))==Path.GetFullPath(parent)&&(File.GetAttributes(staging)&FileAttributes.ReparsePoint)==0){foreach(var file in names)if(Path.GetDirectoryName(Path.GetFullPath(file))==Path.GetFullPath(staging))try{File.Delete(file);}catch(IOException){}try{Directory.Delete(staging);}catch(IOException){}}}
