@@ -12,16 +12,14 @@ internal static class FontContours
     /// <summary>Marching squares over the 1:1 glyph pixels.</summary>
     internal static List<List<Point>> Trace(byte[,,] glyphs, int glyph)
     {
-        byte[,,] g = glyphs;
-        int glyph0 = glyph;
         var edges = new Dictionary<Point, Point>();
         const int dims = 20;
         int shift = dims;
         for (int y = 0; y < dims; y++)
             for (int x = 0; x < dims; x++)
-                if (g[glyph0, x, y] >= 2) { shift = Math.Min(shift, x); break; }
+                if (glyphs[glyph, x, y] >= 2) { shift = Math.Min(shift, x); break; }
         if (shift == dims) return [];
-        int Adj(int x, int y) => x is < 1 or > dims || y is < 1 or > dims ? 0 : g[glyph0, x - 1, y - 1];
+        int Adj(int x, int y) => x is < 1 or > dims || y is < 1 or > dims ? 0 : glyphs[glyph, x - 1, y - 1];
         Point EdgePoint(int edge, int x, int y, int a, int b, int c, int d)
         {
             int From() => edge switch { 0 => a, 1 => b, 2 => d, _ => a };
