@@ -10,14 +10,14 @@ namespace Outbreak.Launcher;
 internal static class GameFont {
     internal const string FamilyName = "Outbreak Dialogue UI";
     internal static byte[] ReadAtlas(string import, string game) {
-        var (offset, sha) = game == "file1"
+        var (index, sha) = game == "file1"
             ? (553, "f0bbf9de1d7a2a96617ca96b7051f8f0de11691c9ab996383c05e28efec5e2d1")
             : game == "file2"
                 ? (581, "1afb94d38e1bb5b7506479a48e7484f8d6d8b10f24fccf6f090d2fd0f3011df8")
                 : throw new InvalidDataException("Unsupported font edition.");
         using var file = File.OpenRead(Path.Combine(import, "data", "NETBIO00.DAT"));
         var root = BackgroundVideos.Entry(file, new(0, file.Length), 0);
-        var range = BackgroundVideos.Entry(file, root, offset);
+        var range = BackgroundVideos.Entry(file, root, index);
         if (range.Length != 780800) throw new InvalidDataException("Unexpected game font size.");
         var data = new byte[(int)range.Length];
         file.Position = range.Offset;
