@@ -26,8 +26,8 @@ internal static class GameImageCache
             .OrderBy(file => file.file.Destination, StringComparer.OrdinalIgnoreCase).ToArray();
         if (prepared.Select(file => file.file.Destination).Distinct(StringComparer.OrdinalIgnoreCase).Count() != prepared.Length)
             throw new IOException("Duplicate game runtime files.");
-        var lock_ = string.Join("\n", prepared.Select(file => file.file.Destination + ":" + file.Item2));
-        var id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(lock_))).ToLowerInvariant();
+        var listing = string.Join("\n", prepared.Select(file => file.file.Destination + ":" + file.Item2));
+        var id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(listing))).ToLowerInvariant();
         var root = LocalGameBuild.Inside(home, id);
         Directory.CreateDirectory(root);
         foreach (var (file, wanted) in prepared)
