@@ -112,11 +112,11 @@ internal static class GlobalItemModels{
 		var available=banks.SelectMany(b=>b.Roots.Select(r=>b.Tags[r])).ToHashSet();
 		var boxes=new[]{(201u,200u),(203u,200u),(209u,200u),(210u,200u),(251u,250u)};
 		foreach(var (type,box) in boxes){ if(available.Contains(type))continue;
-			var source=banks.First(b=>b.Roots.Any(r=>b.Tags[r]==box));int box_root=source.Roots.FindIndex(r=>source.Tags[r]==box);
-			var sourceMesh=Children(source.Amo.Single(c=>U(c,0)==2))[box_root];
-			var nodes=source.Nodes.Where(p=>source.Tags[p.Key]==box).ToDictionary(p=>p.Key,p=>{var n=(byte[])p.Value.Clone();Put(n,80,type);if(U(n,76)==(uint)box_root)Put(n,76,0);return n;});
+			var source=banks.First(b=>b.Roots.Any(r=>b.Tags[r]==box));int boxRoot=source.Roots.FindIndex(r=>source.Tags[r]==box);
+			var sourceMesh=Children(source.Amo.Single(c=>U(c,0)==2))[boxRoot];
+			var nodes=source.Nodes.Where(p=>source.Tags[p.Key]==box).ToDictionary(p=>p.Key,p=>{var n=(byte[])p.Value.Clone();Put(n,80,type);if(U(n,76)==(uint)boxRoot)Put(n,76,0);return n;});
 			var amo=source.Amo.Select(c=>U(c,0)==2?Chunk(2,1,[sourceMesh]):c).ToList();
-			yield return new Bank(source.RootKind,source.Textures,amo,[source.Roots[box_root]],nodes,nodes.Keys.ToDictionary(i=>i,_=>type));
+			yield return new Bank(source.RootKind,source.Textures,amo,[source.Roots[boxRoot]],nodes,nodes.Keys.ToDictionary(i=>i,_=>type));
 		}
 	}
 	static byte[] Merge(List<Bank> ordered,HashSet<ushort>? allowed=null){
