@@ -170,7 +170,7 @@ internal static class GlobalItemModels{
 		var ahiData=Chunk(3u<<30,(uint)(nodesOut.Count+1),[Chunk(ordered[0].RootKind,(uint)roots.Count,[Words(roots)]),.. nodesOut.Values]);
 		using MemoryStream archive=new();archive.Write(new byte[64]);
 		var sections=new[]{("TEX\0",textures.SelectMany(b=>b).ToArray(),(uint)textures.Count),("AMO\0",amoData,0u),("AHI\0",ahiData,0u)};
-		for(int i=0;i<sections.Length;i++){while(archive.Length%64!=0)archive.WriteByte(0);var (tag,data,crc)=sections[i];long off=archive.Position;archive.Write(data);long next=archive.Position;archive.Position=i*16;using BinaryWriter hw=new(archive,Encoding.ASCII,true);hw.Write(Encoding.ASCII.GetBytes(tag));hw.Write((uint)off);hw.Write(data.Length);hw.Write(crc);archive.Position=next;}
+		for(int i=0;i<sections.Length;i++){while(archive.Length%64!=0)archive.WriteByte(0);var (tag,data,count)=sections[i];long off=archive.Position;archive.Write(data);long next=archive.Position;archive.Position=i*16;using BinaryWriter hw=new(archive,Encoding.ASCII,true);hw.Write(Encoding.ASCII.GetBytes(tag));hw.Write((uint)off);hw.Write(data.Length);hw.Write(count);archive.Position=next;}
 		while(archive.Length%64!=0)archive.WriteByte(0);if(archive.Length>2097152)throw new IOException("Global object bank exceeds the native read buffer.");
 		return archive.ToArray();
 	}
