@@ -12,7 +12,7 @@ internal static class GameControllerArtwork
     /// 1 = a literal byte, 0 = a two-byte reference of a 12-bit window position and a 4-bit length of 3 to 18 bytes)
     /// over a zero-filled 4096-byte window written from position 4078.
     /// </summary>
-    internal static byte[] DecompressOb(ReadOnlySpan<byte> data)
+    internal static byte[] DecompressTexture(ReadOnlySpan<byte> data)
     {
         if (data.Length < 4) throw new InvalidDataException("Truncated compressed texture.");
         int size = BinaryPrimitives.ReadInt32LittleEndian(data), at = 4, written = 0, position = 4096 - 18;

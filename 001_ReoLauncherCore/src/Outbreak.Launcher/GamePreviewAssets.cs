@@ -111,7 +111,7 @@ internal static partial class GamePreviewAssets
         for (int i = 0; i < tim.Flags; i++)
         {
             int n = I(b, at0); at0 += 4; Require(n > 0 && at0 <= tim.Off + tim.Size - n, "Invalid preview texture span.");
-            textures.Add(DecodeTexture(GameControllerArtwork.DecompressOb(b.AsSpan(at0, n)))); at0 += n;
+            textures.Add(DecodeTexture(GameControllerArtwork.DecompressTexture(b.AsSpan(at0, n)))); at0 += n;
         }
         var nbg = dir[4802625]; var rig = Header(b, nbg.Off, nbg.Off + nbg.Size);
         Require(rig.Type == -1073741824, "Invalid preview skeleton.");
@@ -279,7 +279,7 @@ internal static partial class GamePreviewAssets
             if (groups.ContainsKey(i))
             {
                 textureMap[i] = textures.Count;
-                textures.Add(DecodeTexture(GameControllerArtwork.DecompressOb(b.AsSpan(at, n))));
+                textures.Add(DecodeTexture(GameControllerArtwork.DecompressTexture(b.AsSpan(at, n))));
             }
             at += n;
         }
