@@ -126,7 +126,7 @@ internal static partial class GamePreviewAssets
             var scale = V(b, p + 16);
             Require(rotation.LengthSquared() > .0001f && scale.X != 0 && scale.Y != 0 && scale.Z != 0, "Invalid preview bind transform.");
             if (joint.Type == 1073741827) { rotation = System.Numerics.Quaternion.Conjugate(rotation); scale = Vector3.One / scale; }
-            bones[i] = new((int)parent, V(b, p + 48), System.Numerics.Quaternion.Normalize(rotation), scale);
+            bones[i] = new(parent, V(b, p + 48), System.Numerics.Quaternion.Normalize(rotation), scale);
         }
         var mdl = dir[5197121]; var parts = Children(b, Header(b, mdl.Off, mdl.Off + mdl.Size));
         var materialGroup = Children(b, One(parts, 9)); var textureRefNode = Children(b, One(parts, 10));
