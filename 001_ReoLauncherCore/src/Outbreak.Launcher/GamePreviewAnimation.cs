@@ -72,10 +72,10 @@ internal sealed class GamePreviewAnimation {
     if (Path.GetExtension(source).Equals(".pak", StringComparison.OrdinalIgnoreCase)) {
       using ZipArchive archive = ZipFile.OpenRead(source);
       Require(archive.Entries.Count <= 100000, "Too many animation pack members.");
-      ZipArchiveEntry? index0 = archive.GetEntry("assets.json");
-      if (index0 is null) return null;
-      Require(index0.Length <= 32 << 20, "Oversized animation asset index.");
-      using Stream indexStream = index0.Open();
+      ZipArchiveEntry? indexEntry = archive.GetEntry("assets.json");
+      if (indexEntry is null) return null;
+      Require(indexEntry.Length <= 32 << 20, "Oversized animation asset index.");
+      using Stream indexStream = indexEntry.Open();
       using JsonDocument metadata = JsonDocument.Parse(indexStream);
       JsonElement assets = metadata.RootElement;
       Require(assets.ValueKind == JsonValueKind.Object && assets.TryGetProperty("game", out JsonElement identity) && identity.ValueKind == JsonValueKind.String && identity.GetString() == game && assets.TryGetProperty("entries", out JsonElement indexEntries) && indexEntries.ValueKind == JsonValueKind.Array && indexEntries.GetArrayLength() <= 100000, "Invalid animation pack identity.");
@@ -140,17 +140,17 @@ internal sealed class GamePreviewAnimation {
     Require(I(b, at + 12) == 0 && F(b, at + 16) == 0, "Unsupported original idle loop metadata.");
     at += 20;
     for (int bone = 0; bone < count; ++bone) {
-      int w0 = I(b, at), wc = I(b, at + 4), byteCount = I(b, at + 8);
-      Require((w0 & ~511) == ~0x7FFFFFFF && wc is >= 0 and <= 9 && byteCount >= 12 && at <= end - byteCount, "Invalid original idle bone tracks.");
+      int boneHeader = I(b, at), trackCount = I(b, at + 4), byteCount = I(b, at + 8);
+      Require((boneHeader & ~511) == ~0x7FFFFFFF && trackCount is >= 0 and <= 9 && byteCount >= 12 && at <= end - byteCount, "Invalid original idle bone tracks.");
       int boneEnd = at + byteCount;
       at += 12;
       List<Track> tracks = [];
       var seen = new HashSet<int>();
-      for (int i = 0; i < wc; ++i) {
-        int w = I(b, at), keyCount = I(b, at + 4), trackBytes = I(b, at + 8);
-        int axis = w & 511;
+      for (int i = 0; i < trackCount; ++i) {
+        int trackHeader = I(b, at), keyCount = I(b, at + 4), trackBytes = I(b, at + 8);
+        int axis = trackHeader & 511;
         Require(axis is 1 or 2 or 4 or 8 or 16 or 32 or 64 or 128 or 256 && seen.Add(axis) && keyCount > 0 && keyCount <= 1024 && trackBytes >= 12 && at <= boneEnd - trackBytes, "Invalid original idle channel.");
-        bool integer = (w & ~0xFFFF) == ~0x7FEDFFFF, packed = (w & ~0xFFFF) == ~0x7FDDFFFF;
+        bool integer = (trackHeader & ~0xFFFF) == ~0x7FEDFFFF, packed = (trackHeader & ~0xFFFF) == ~0x7FDDFFFF;
         Require(integer || packed, "Unsupported original idle key encoding.");
         Require(trackBytes == 12 + keyCount * (integer ? 8 : 16), "Unsupported original idle key encoding.");
         Key[] keys = new Key[keyCount];
