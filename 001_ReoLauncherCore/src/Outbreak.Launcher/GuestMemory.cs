@@ -95,7 +95,7 @@ internal sealed class GuestMemory : IDisposable
 
     private byte[] Bytes(uint address, int size)
     {
-        if (size < 0 || (ulong)address + (ulong)size > 33554432UL)
+        if (size < 0 || (ulong)address + (ulong)size > RamSize)
             throw new InvalidDataException("Read outside game memory.");
         var result = new byte[size];
         if (!ReadHost(handle, baseAddress + address, result))
@@ -108,15 +108,15 @@ internal sealed class GuestMemory : IDisposable
     internal ControllerHealth.Sample ReadHealth()
     {
         var section = Byte(0x004BADD0);
-        var button = Byte(0x004BADED);
-        if (section != 2 || button >= 4) return new(section, button, false, 0, 0);
-        var slot = Bytes((uint)(0x004A5C30 + button * 0x10E0), 0x548);
+        var player = Byte(0x004BADED);
+        if (section != 2 || player >= 4) return new(section, player, false, 0, 0);
+        var slot = Bytes((uint)(0x004A5C30 + player * 0x10E0), 0x548);
         // Check the lobby seen by the slot before trusting it.
-        if (Byte(0x004BADD0) != section || Byte(0x004BADED) != button)
+        if (Byte(0x004BADD0) != section || Byte(0x004BADED) != player)
             return new(0, 0, false, 0, 0);
         return new(
             section,
-            button,
+            player,
             slot[0] != 0,
             BitConverter.ToInt16(slot, 0x538 + 6 * 2),
             BitConverter.ToInt16(slot, 0x538 + 7 * 2));
