@@ -27,7 +27,7 @@ internal sealed record CoopSmokeOptions(
         snapshot.AccountUsername = Player;
         snapshot.JoinHostName = Room;
         snapshot.JoinSignupPort = 0;
-        snapshot.SignupPort = 10128;
+        snapshot.SignupPort = AutomaticAccount.DefaultSignupPort;
         snapshot.GamePort = 9091;
         snapshot.Fullscreen = false;
         snapshot.WindowSize = 0;
