@@ -147,15 +147,15 @@ public sealed class GameSession
         }
         else
         {
-        var consoleDll = Path.Combine(AppContext.BaseDirectory, "XINPUT1_4.dll");
-        if (!File.Exists(consoleDll))
+        var controllerAdapter = Path.Combine(AppContext.BaseDirectory, "XINPUT1_4.dll");
+        if (!File.Exists(controllerAdapter))
             throw new FileNotFoundException(
                 "The installation is missing its controller adapter. Extract the complete release archive.");
         var runtimeFiles = new List<GameImageCache.Input>
         {
             new(sourceExe, "reo_launcher_game.exe"),
-            new(consoleDll, "XINPUT1_4.dll"),
-            new(consoleDll, "XINPUT1_3.dll")
+            new(controllerAdapter, "XINPUT1_4.dll"),
+            new(controllerAdapter, "XINPUT1_3.dll")
         };
         var presentDirectory = Path.Combine(
             Path.GetDirectoryName(Path.GetFullPath(sourceExe))!, "reo-gpu-present");
