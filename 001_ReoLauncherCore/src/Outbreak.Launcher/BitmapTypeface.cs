@@ -66,20 +66,20 @@ internal static class BitmapTypeface
         var post = new BigEndianStream(); post.U32(0x30000); post.U32(0); post.U16(-64); post.U16(32); post.Write(new byte[20]); tables["post"] = post.ToArray();
         var os2 = new BigEndianStream(); os2.U16(0); os2.U16(480); os2.U16(400); os2.U16(5); os2.U16(0); os2.U16(650); os2.U16(600); os2.U16(0); os2.U16(75); os2.U16(650); os2.U16(600); os2.U16(0); os2.U16(350); os2.U16(50); os2.U16(300); os2.U16(0); os2.Write(new byte[10]); os2.U32(1); os2.Write(new byte[12]); os2.Write("REO "u8); os2.U16(64); os2.U16(32); os2.U16(126); os2.U16(1152); os2.U16(-128); os2.U16(0); os2.U16(1216); os2.U16(128); tables["OS/2"] = os2.ToArray();
         var gasp = new BigEndianStream(); gasp.U16(0); gasp.U16(1); gasp.U16(0xFFFF); gasp.U16(2); tables["gasp"] = gasp.ToArray();
-        var outFile=new BigEndianStream();
+        var font=new BigEndianStream();
         var count = tables.Count;
         var power = 1; var search = 0;
         while (power * 2 <= count) { power *= 2; search++; }
-        outFile.U32(0x00010000); outFile.U16(count); outFile.U16(power * 16); outFile.U16(search); outFile.U16(count * 16 - power * 16);
+        font.U32(0x00010000); font.U16(count); font.U16(power * 16); font.U16(search); font.U16(count * 16 - power * 16);
         var offset = 12 + count * 16; var bodyHeadOffset = 0;
         foreach (var table in tables)
         {
-            outFile.Write(Encoding.ASCII.GetBytes(table.Key)); outFile.U32(Sum(table.Value)); outFile.U32((uint)offset); outFile.U32((uint)table.Value.Length);
+            font.Write(Encoding.ASCII.GetBytes(table.Key)); font.U32(Sum(table.Value)); font.U32((uint)offset); font.U32((uint)table.Value.Length);
             if (table.Key == "head") bodyHeadOffset = offset;
             offset += table.Value.Length + 3 & ~3;
         }
-        foreach (var table in tables) { outFile.Write(table.Value); outFile.Pad(); }
-        var data = outFile.ToArray();
+        foreach (var table in tables) { font.Write(table.Value); font.Pad(); }
+        var data = font.ToArray();
         BinaryPrimitives.WriteUInt32BigEndian(data.AsSpan(bodyHeadOffset + 8), unchecked(0xB1B0AFBAu - Sum(data)));
         return data;
     }
