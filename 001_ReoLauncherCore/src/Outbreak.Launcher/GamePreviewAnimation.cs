@@ -86,8 +86,7 @@ internal sealed class GamePreviewAnimation {
           string member = memberText.GetString() ?? "";
           Require(member.Length < 512 && !member.Contains('\\') && !member.StartsWith('/') && member.Split('/').All(p => p is not ("" or "." or "..")), "Unsafe animation member.");
           ZipArchiveEntry entry = archive.GetEntry(member) ?? throw new InvalidDataException("Missing original animation bank.");
-          long size = entry.Length;
-          Require(size > 0 && size <= MaxBytes, "Oversized original animation bank.");
+          Require(entry.Length > 0 && entry.Length <= MaxBytes, "Oversized original animation bank.");
           using Stream stream = entry.Open();
           bytes = new byte[(int)entry.Length];
           stream.ReadExactly(bytes);
@@ -99,8 +98,7 @@ internal sealed class GamePreviewAnimation {
       using FileStream file = File.OpenRead(source);
       BackgroundVideos.Range top = BackgroundVideos.Entry(file, new(0, file.Length));
       BackgroundVideos.Range bank = BackgroundVideos.Entry(file, top, index);
-      long size = bank.Length;
-      Require(size > 0 && size <= MaxBytes, "Oversized original animation bank.");
+      Require(bank.Length > 0 && bank.Length <= MaxBytes, "Oversized original animation bank.");
       file.Position = bank.Offset;
       bytes = new byte[(int)bank.Length];
       file.ReadExactly(bytes);
@@ -109,8 +107,7 @@ internal sealed class GamePreviewAnimation {
   }
   internal static GamePreviewAnimation Decode(byte[] b, string game, string source = "owned animation bank") {
     string expectedHash = game switch { "file1" => "04b63daf655738204ac61acbb28cff3e952f0ac1c322ffe49ebd2ccbc4181855", "file2" => "301097f92da1e0dca8612f349d6d72203762e6881784729d9fcb93893dd89116", _ => "" };
-    int size = b.Length;
-    Require(size > 0 && size <= MaxBytes && expectedHash.Length != 0 && Convert.ToHexString(SHA256.HashData(b)).Equals(expectedHash, StringComparison.OrdinalIgnoreCase), "Unsupported original Kevin animation bank.");
+    Require(b.Length > 0 && b.Length <= MaxBytes && expectedHash.Length != 0 && Convert.ToHexString(SHA256.HashData(b)).Equals(expectedHash, StringComparison.OrdinalIgnoreCase), "Unsupported original Kevin animation bank.");
     Require(I(b, 0) == 0 && I(b, 4) == 5 && I(b, 16) == 200, "Invalid original player animation table.");
     int table = I(b, 20);
     Require(table >= 168 && table <= b.Length - 800, "Invalid original animation pointer table.");
@@ -121,8 +118,7 @@ internal sealed class GamePreviewAnimation {
   }
   internal static GamePreviewAnimation DecodeHandgun(byte[] b, string game, GamePreviewAnimation idle, string source = "owned handgun motion bank") {
     string expectedHash = game switch { "file1" => "0fcc915bfb353ca8d0a3e3fbac96fe23bc4609deaf45d1029b1d5d8d933036e8", "file2" => "cb9a9457b3277fb1a2f3b7fb67638c36d9507439dba122e951f281bfaff56286", _ => "" };
-    int size = b.Length;
-    Require(size > 0 && size <= MaxBytes && expectedHash.Length != 0 && Convert.ToHexString(SHA256.HashData(b)).Equals(expectedHash, StringComparison.OrdinalIgnoreCase), "Unsupported original handgun motion bank.");
+    Require(b.Length > 0 && b.Length <= MaxBytes && expectedHash.Length != 0 && Convert.ToHexString(SHA256.HashData(b)).Equals(expectedHash, StringComparison.OrdinalIgnoreCase), "Unsupported original handgun motion bank.");
     Require(I(b, 0) == 0 && I(b, 4) == 5 && I(b, 40) == 500, "Invalid original handgun motion table.");
     int table = I(b, 44);
     Require(table >= 328 && table <= b.Length - 2000, "Invalid handgun motion pointer table.");

@@ -76,8 +76,7 @@ internal static partial class GamePreviewAssets
             var file = f.GetString() ?? "";
             Require(file.Length < 512 && !file.Contains('\\') && !file.StartsWith('/') && file.Split('/').All(p => p is not "" and not "." and not ".."), "Unsafe preview asset member.");
             var model = zip.GetEntry(file) ?? throw new InvalidDataException("Missing Kevin model in the asset PAK.");
-            var length = model.Length;
-            Require(length is > 0 and <= MaxModel, "Oversized preview model.");
+            Require(model.Length is > 0 and <= MaxModel, "Oversized preview model.");
             using var input = model.Open();
             var data = new byte[(int)model.Length];
             input.ReadExactly(data);
