@@ -114,7 +114,7 @@ public partial class MainWindow : Window, ILauncherUi
     {
         if (string.IsNullOrEmpty(url)) return "";
         var req = (HttpWebRequest)WebRequest.Create(url);
-        req.UserAgent = "Outbreak-Launcher/1.5.10";
+        req.UserAgent = "Outbreak-Launcher/" + LauncherVersion;
         req.Timeout = timeoutMs;
         req.ReadWriteTimeout = timeoutMs;
         req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
@@ -132,7 +132,7 @@ public partial class MainWindow : Window, ILauncherUi
         var del = Path.GetDirectoryName(dest);
         if (!string.IsNullOrEmpty(del)) Directory.CreateDirectory(del);
         var req = (HttpWebRequest)WebRequest.Create(url);
-        req.UserAgent = "Outbreak-Launcher/1.5.10";
+        req.UserAgent = "Outbreak-Launcher/" + LauncherVersion;
         req.Timeout = 180000;
         req.ReadWriteTimeout = 180000;
         req.AutomaticDecompression = DecompressionMethods.None;
