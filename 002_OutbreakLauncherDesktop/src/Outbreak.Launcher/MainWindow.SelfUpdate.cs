@@ -129,8 +129,8 @@ public partial class MainWindow : Window, ILauncherUi
     private bool HttpGetFile(string url, string dest, long expected)
     {
         if (string.IsNullOrEmpty(url) || string.IsNullOrEmpty(dest)) return false;
-        var del = Path.GetDirectoryName(dest);
-        if (!string.IsNullOrEmpty(del)) Directory.CreateDirectory(del);
+        var dir = Path.GetDirectoryName(dest);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         var req = (HttpWebRequest)WebRequest.Create(url);
         req.UserAgent = "Outbreak-Launcher/" + LauncherVersion;
         req.Timeout = 180000;
@@ -143,13 +143,13 @@ public partial class MainWindow : Window, ILauncherUi
         using (var outFs = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.Read))
         {
             if (inp == null) throw new IOException("empty body");
-            long t = expected;
-            if (t < 1 && resp.ContentLength > 0) t = resp.ContentLength;
-            if (t < 1) t = 1;
+            long size = expected;
+            if (size < 1 && resp.ContentLength > 0) size = resp.ContentLength;
+            if (size < 1) size = 1;
             var buf = new byte[65536];
             long got = 0;
             BeginLanes(1);
-            SetLane(0, Loc.T("лончер.zip"), 0, t);
+            SetLane(0, Loc.T("лончер.zip"), 0, size);
             while (true)
             {
                 if (!WaitTransferOrCancel()) return false;
@@ -157,11 +157,11 @@ public partial class MainWindow : Window, ILauncherUi
                 if (n <= 0) break;
                 outFs.Write(buf, 0, n);
                 got += n;
-                int mx = t > int.MaxValue ? int.MaxValue : (int)t;
+                int mx = size > int.MaxValue ? int.MaxValue : (int)size;
                 int val = got > int.MaxValue ? int.MaxValue : (int)got;
                 if (val > mx) mx = val;
                 SetProgress(val, mx, Loc.T("Качаю лончер…"));
-                SetLane(0, Loc.T("лончер.zip"), got, t);
+                SetLane(0, Loc.T("лончер.zip"), got, size);
             }
         }
         total = new FileInfo(dest).Length;
