@@ -637,7 +637,6 @@ public partial class MainWindow : Window, ILauncherUi
                 if (LauncherOs.IsWindows)
                 {
                     BTO_LauncherReport.Result r = BTO_LauncherReport.Build(LauncherVersion, gameDir, hub, BTO_LauncherPaths.LogsDir());
-                    string repId = r.Id;
                     zip = r.ZipPath;
                     repBlurb = r.Blurb;
                     err = r.Error;
@@ -645,7 +644,6 @@ public partial class MainWindow : Window, ILauncherUi
                 else
                 {
                     LinuxReport.Result r = LinuxReport.Build(LauncherVersion, gameDir, hub, LauncherCliHost.Log);
-                    string repId = r.Id;
                     zip = r.ZipPath;
                     repBlurb = r.Blurb;
                     err = r.Error;
