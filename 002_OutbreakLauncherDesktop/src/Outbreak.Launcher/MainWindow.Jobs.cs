@@ -359,8 +359,7 @@ public partial class MainWindow : Window, ILauncherUi
         string gameDir = _cfg.GameDir;
         string hub = UsableHub(_cfg.HubUrl);
         string mods = GameModsDir(gameDir);
-        int overlayKind = kind;
-        int gen = Interlocked.Increment(ref _overlayGen);
+        int gen = Interlocked.Increment(ref _jobGen);
         SetBusy(true);
         ClearRows();
         new Thread(() =>
@@ -373,9 +372,9 @@ public partial class MainWindow : Window, ILauncherUi
                     AddRow("нет", "игра", Loc.T("нет 7DaysToDie.x86_64 / 7DaysToDie.exe"));
                     PushRevBoards(0, 0, 0, string.IsNullOrEmpty(hub), false);
                 }
-                else if (overlayKind == 2 || overlayKind == 3)
+                else if (kind == 2 || kind == 3)
                 {
-                    r = GateVerify(hub, gameDir, overlayKind == 3);
+                    r = GateVerify(hub, gameDir, kind == 3);
                 }
                 else
                 {
@@ -387,7 +386,7 @@ public partial class MainWindow : Window, ILauncherUi
                 LauncherCliHost.Log("launcher " + e.Message);
                 AddRow("ошибка", "лончер", e.Message);
             }
-            if (_closed || gen != _overlayGen)
+            if (_closed || gen != _jobGen)
             {
                 return;
             }
@@ -417,7 +416,7 @@ public partial class MainWindow : Window, ILauncherUi
             {
                 after = BTO_ContentClient.Inspect(hub, gameDir, LauncherCliHost.Log);
             }
-            if (_closed || gen != _overlayGen)
+            if (_closed || gen != _jobGen)
             {
                 return;
             }

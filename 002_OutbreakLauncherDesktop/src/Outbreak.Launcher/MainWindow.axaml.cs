@@ -27,7 +27,7 @@ namespace Outbreak.Launcher
         private volatile bool _transferPaused;
         private int _peekGen;
         private int _peekBusy;
-        private int _overlayGen;
+        private int _jobGen;
         private int _playLaunchUntil;
         private int _lastPeekTick;
         private BTO_ContentClient.InspectResult _peekRev;
