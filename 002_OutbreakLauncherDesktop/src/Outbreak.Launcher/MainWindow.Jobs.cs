@@ -306,9 +306,9 @@ public partial class MainWindow : Window, ILauncherUi
             }
             _peekRev = r;
             int journal = r != null ? r.JournalRevision : 0;
-            int game = r != null ? r.Revision : 0;
+            int hubRev = r != null ? r.Revision : 0;
             int count = r != null ? r.DownloadCount : 0;
-            PushRevBoards(journal, game, count, false, r != null && r.CdnSeen);
+            PushRevBoards(journal, hubRev, count, false, r != null && r.CdnSeen);
             SetUpdateOffer(r != null && r.CdnSeen && !r.UpToDate ? count : 0, r != null ? r.DownloadBytes : 0);
             RefreshChrome(null);
         })
@@ -424,9 +424,9 @@ public partial class MainWindow : Window, ILauncherUi
             _peekRev = after;
             _lastPeekTick = Environment.TickCount;
             int journal = after != null ? after.JournalRevision : r.JournalRevision;
-            int game = after != null ? after.Revision : r.ContentRevision;
+            int hubRev = after != null ? after.Revision : r.ContentRevision;
             int count = after != null ? after.DownloadCount : r.DownloadCount;
-            PushRevBoards(journal, game, count, false, after != null && after.CdnSeen);
+            PushRevBoards(journal, hubRev, count, false, after != null && after.CdnSeen);
             SetUpdateOffer(after != null && after.CdnSeen && !after.UpToDate ? count : 0, after != null ? after.DownloadBytes : 0);
             RefreshChrome(endMsg);
         })

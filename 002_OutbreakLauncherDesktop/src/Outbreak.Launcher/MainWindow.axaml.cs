@@ -355,13 +355,13 @@ namespace Outbreak.Launcher
             return "";
         }
 
-        private void PushRevBoards(int jr, int cr, int dc, bool hubEmpty, bool cdnSeen)
+        private void PushRevBoards(int journalRev, int hubRev, int downloads, bool hubEmpty, bool cdnSeen)
         {
             Run(delegate
             {
-                TxtPack.Text = jr > 0 ? Loc.F("ревизия {0}", jr) : Loc.T("не установлен");
-                TxtCdn.Text = hubEmpty ? "—" : (cdnSeen ? Loc.F("ревизия {0}", cr) : Loc.T("нет связи"));
-                TxtDiff.Text = dc > 0 ? Loc.F("{0} файл.", dc) : Loc.T("актуально");
+                TxtPack.Text = journalRev > 0 ? Loc.F("ревизия {0}", journalRev) : Loc.T("не установлен");
+                TxtCdn.Text = hubEmpty ? "—" : (cdnSeen ? Loc.F("ревизия {0}", hubRev) : Loc.T("нет связи"));
+                TxtDiff.Text = downloads > 0 ? Loc.F("{0} файл.", downloads) : Loc.T("актуально");
             });
         }
     }
