@@ -299,7 +299,7 @@ public partial class MainWindow : Window, ILauncherUi
             Interlocked.Exchange(ref _peekBusy, 0);
             _lastPeekTick = Environment.TickCount;
             SetNews(_peekNews);
-            PushLinuxOffer(linux);
+            PushSelfUpdateOffer(linux);
             if (!needDeep)
             {
                 return;
@@ -315,9 +315,9 @@ public partial class MainWindow : Window, ILauncherUi
         { IsBackground = true }.Start();
     }
 
-    private void PushLinuxOffer(LinuxGetMeta meta)
+    private void PushSelfUpdateOffer(LinuxGetMeta meta)
     {
-        _linuxOffer = meta;
+        _selfUpdateOffer = meta;
         bool offer = meta != null && meta.Ready
             && LauncherSelfUpdateCore.CompareDotVersion(LauncherVersion, meta.Version) < 0
             && SelfUpdateFlavorSupported(meta);
@@ -715,7 +715,7 @@ public partial class MainWindow : Window, ILauncherUi
         {
             try
             {
-                RunLinuxSelfUpdate();
+                RunSelfUpdate();
             }
             finally
             {
@@ -728,7 +728,7 @@ public partial class MainWindow : Window, ILauncherUi
         { IsBackground = true }.Start();
     }
 
-    private void RunLinuxSelfUpdate()
+    private void RunSelfUpdate()
     {
         string hub = UsableHub(_cfg.HubUrl);
         string webBase = LauncherSelfUpdateCore.LauncherGetUrl(hub, "").TrimEnd('/');

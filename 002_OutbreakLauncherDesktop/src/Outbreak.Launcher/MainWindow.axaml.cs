@@ -32,7 +32,7 @@ namespace Outbreak.Launcher
         private int _lastPeekTick;
         private BTO_ContentClient.InspectResult _peekRev;
         private BTO_ContentClient.NewsResult _peekNews;
-        private LinuxGetMeta _linuxOffer;
+        private LinuxGetMeta _selfUpdateOffer;
         private const string DefaultHub = "https://203.0.113.29.sslip.io";
         private readonly ObservableCollection<FeedRow> _rows = new ObservableCollection<FeedRow>();
         private readonly ObservableCollection<LaneVm> _lanes = new ObservableCollection<LaneVm>();
