@@ -57,11 +57,11 @@ public partial class MainWindow : Window, ILauncherUi
         catch (Exception ex)
         {
             LauncherCliHost.Log("self appimage " + ex);
-            AddRow("ошибка", "лончер", ShortErrLocal(ex.Message));
+            AddRow("ошибка", "лончер", ShortErr(ex.Message));
         }
     }
 
-    private static string ShortErrLocal(string? text)
+    private static string ShortErr(string? text)
     {
         if (string.IsNullOrEmpty(text)) return "";
         return text.Length > 120 ? text.Substring(0, 120) + "…" : text;
@@ -73,7 +73,7 @@ public partial class MainWindow : Window, ILauncherUi
         {
             try
             {
-                var meta = LauncherSelfUpdateCore.ParseLauncherGetMeta(HttpGetStringCore(LauncherSelfUpdateCore.LauncherGetUrl(hub, "api.json")));
+                var meta = LauncherSelfUpdateCore.ParseLauncherGetMeta(HttpGetString(LauncherSelfUpdateCore.LauncherGetUrl(hub, "api.json")));
                 if (meta == null || !meta.Ready) return null;
                 return new MainWindow.LinuxGetMeta
                 {
@@ -101,7 +101,7 @@ public partial class MainWindow : Window, ILauncherUi
         if (string.IsNullOrEmpty(hub)) return null;
         try
         {
-            return MainWindow.LinuxGetMeta.Parse(HttpGetStringCore(LauncherSelfUpdateCore.LauncherGetUrl(hub, "api.json")));
+            return MainWindow.LinuxGetMeta.Parse(HttpGetString(LauncherSelfUpdateCore.LauncherGetUrl(hub, "api.json")));
         }
         catch (Exception ex)
         {
@@ -110,7 +110,7 @@ public partial class MainWindow : Window, ILauncherUi
         }
     }
 
-    private static string HttpGetStringCore(string url, int timeoutMs = 8000)
+    private static string HttpGetString(string url, int timeoutMs = 8000)
     {
         if (string.IsNullOrEmpty(url)) return "";
         var req = (HttpWebRequest)WebRequest.Create(url);
