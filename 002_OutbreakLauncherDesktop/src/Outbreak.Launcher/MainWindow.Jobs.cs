@@ -501,9 +501,9 @@ public partial class MainWindow : Window, ILauncherUi
         r.ContentRevision = v != null ? v.Revision : 0;
         if (v != null && v.CdnOk && v.Mismatch > 0 && !_transferCancelled)
         {
-            string asq = Loc.F("Разошлось {0} файлов ({1}). Починить с CDN?",
+            string question = Loc.F("Разошлось {0} файлов ({1}). Починить с CDN?",
                 v.Mismatch, LauncherSelfUpdateCore.FormatBytes(v.Bytes));
-            if (!AskLine(asq, Loc.T("Починить"), Loc.T("Позже")))
+            if (!AskLine(question, Loc.T("Починить"), Loc.T("Позже")))
             {
                 AddRow("нет", "проверка", Loc.T("ремонт отклонён"));
                 return r;
@@ -746,8 +746,8 @@ public partial class MainWindow : Window, ILauncherUi
         }
 
         string szHint = meta.ZipBytes > 0 ? " (~" + LauncherSelfUpdateCore.FormatBytes(meta.ZipBytes) + ")" : "";
-        string qAsk = Loc.F("Скачать лончер {0}{1} и перезапустить?", meta.Version, szHint);
-        if (!AskLine(qAsk, Loc.T("Скачать"), Loc.T("Позже")))
+        string question = Loc.F("Скачать лончер {0}{1} и перезапустить?", meta.Version, szHint);
+        if (!AskLine(question, Loc.T("Скачать"), Loc.T("Позже")))
         {
             LauncherCliHost.Log("self update skipped");
             return;
