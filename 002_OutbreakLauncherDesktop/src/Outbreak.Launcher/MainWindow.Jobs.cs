@@ -263,7 +263,7 @@ public partial class MainWindow : Window, ILauncherUi
         new Thread(() =>
         {
             BTO_ContentClient.InspectResult r = _peekRev;
-            LinuxGetMeta linux = null;
+            LinuxGetMeta offer = null;
             bool needDeep = force || _peekRev == null || !_peekRev.CdnSeen;
             BTO_ContentClient.NewsResult news = BTO_ContentClient.FetchNews(hub, LauncherCliHost.Log);
             if (news != null)
@@ -275,7 +275,7 @@ public partial class MainWindow : Window, ILauncherUi
                 try
                 {
                     BTO_ContentClient.Revision rev = BTO_ContentClient.FetchRevision(hub, LauncherCliHost.Log);
-                    linux = PeekSelfUpdateMeta(hub);
+                    offer = PeekSelfUpdateMeta(hub);
                     if (rev != null && _peekRev != null && rev.Number != _peekRev.Revision)
                     {
                         LauncherCliHost.Log("peek cdn " + _peekRev.Revision + " -> " + rev.Number);
@@ -290,7 +290,7 @@ public partial class MainWindow : Window, ILauncherUi
             if (needDeep)
             {
                 r = BTO_ContentClient.Inspect(hub, gameDir, LauncherCliHost.Log);
-                linux = PeekLinuxGet(hub);
+                offer = PeekLinuxGet(hub);
             }
             if (_closed || gen != _peekGen || _busy)
             {
@@ -299,7 +299,7 @@ public partial class MainWindow : Window, ILauncherUi
             Interlocked.Exchange(ref _peekBusy, 0);
             _lastPeekTick = Environment.TickCount;
             SetNews(_peekNews);
-            PushSelfUpdateOffer(linux);
+            PushSelfUpdateOffer(offer);
             if (!needDeep)
             {
                 return;
