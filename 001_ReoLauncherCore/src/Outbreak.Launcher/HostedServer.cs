@@ -235,7 +235,7 @@ internal sealed class HostedServer : IDisposable
     internal static void CheckPorts(int portOffset = 0)
     {
         var requirements = HostNetworking.Ports
-            .Where(p => p.Number != 10129)
+            .Where(p => p.Number != LanDiscovery.Port)
             .Select(p => (Port: p.Number + portOffset, p.Protocol)).ToList();
         var ipProperties = IPGlobalProperties.GetIPGlobalProperties();
         var ports = requirements
