@@ -22,7 +22,7 @@ internal static class HostNetworking
     internal const string PublicAddressService = "https://api.ipify.org";
     const string RulePrefix = "Outbreak co-op";
 
-    internal static HostPorts Current { get; set; } = new(10128, 9091);
+    internal static HostPorts Current { get; set; } = new(AutomaticAccount.DefaultSignupPort, 9091);
 
     /// <summary>Every port a host receives on: the two built into the game, the chosen two, and LAN discovery.</summary>
     internal static IReadOnlyList<Port> Ports =>

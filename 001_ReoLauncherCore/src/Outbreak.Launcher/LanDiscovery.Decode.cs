@@ -17,7 +17,7 @@ public static partial class LanDiscovery
             string name = Field("name")?.GetString() ?? "";
             string version = Field("version")?.GetString() ?? "";
             bool roomReady = Field("roomReady")?.GetBoolean() ?? false;
-            int signup = Field("signup")?.GetInt32() ?? 10128;
+            int signup = Field("signup")?.GetInt32() ?? AutomaticAccount.DefaultSignupPort;
             string gameId = Field("gameId")?.GetString() ?? edition;
             string roomTitle = Field("roomTitle")?.GetString() ?? "";
             if (!OnlineOptions.ValidUsername(name) || !OnlineOptions.TryHost(Field("address")?.GetString(), out var address) ||

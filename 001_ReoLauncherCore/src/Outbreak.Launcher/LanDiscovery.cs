@@ -31,7 +31,7 @@ public static partial class LanDiscovery
     };
 
     /// <summary>A discovered room.</summary>
-    public sealed record Game(string Name, string Address, string Version, bool RoomReady, int Signup = 10128, string GameId = "file1", string RoomTitle = "");
+    public sealed record Game(string Name, string Address, string Version, bool RoomReady, int Signup = AutomaticAccount.DefaultSignupPort, string GameId = "file1", string RoomTitle = "");
 
     /// <summary>Encodes the receiver's JSON reply.</summary>
     internal static byte[] Encode(Game game)

@@ -254,7 +254,7 @@ public sealed class Settings
     public string JoinHostName { get; set; } = "";
 
     // Where hosting listens on: the signup endpoint and the game's port.
-    public int SignupPort { get; set; } = 10128;
+    public int SignupPort { get; set; } = AutomaticAccount.DefaultSignupPort;
     public int GamePort { get; set; } = 9091;
 
     // Where a joiner's signup is listened for (0: the fixed default).
@@ -351,7 +351,7 @@ public sealed class Settings
         current.JoinHostName ??= "";
         if (HostNetworking.PortError(current.SignupPort, current.GamePort) != null)
         {
-            current.SignupPort = 10128;
+            current.SignupPort = AutomaticAccount.DefaultSignupPort;
             current.GamePort = 9091;
         }
         if (current.JoinSignupPort is < 0 or > 65535) current.JoinSignupPort = 0;
