@@ -40,9 +40,9 @@ public static class LocalGameBuild
         // architecture, so a changed kit selects a distinct executable.
         string kit = Path.Combine(KitFolder(root, game), ManifestName);
         string identity = PayloadIdentity(root, game) ?? (File.Exists(kit) ? Sha(kit) : "missing-build-kit");
-        string complete = Convert.ToHexString(SHA256.HashData(
+        string key = Convert.ToHexString(SHA256.HashData(
             Encoding.UTF8.GetBytes(identity + "\n" + DiscImport.ExpectedElf(game) + "\nwin-x64"))).ToLowerInvariant();
-        return Path.Combine(home ?? Path.Combine(Settings.Home, "local-games"), game, complete, "ready", "reo_recomp.exe");
+        return Path.Combine(home ?? Path.Combine(Settings.Home, "local-games"), game, key, "ready", "reo_recomp.exe");
     }
     static string Sha(string file)
     {
@@ -156,13 +156,13 @@ public static class LocalGameBuild
         }
         // Tools are shared by every game version. Materialize them only after
         // the lock so a second build does not replace an executable in use.
-        string? completeCompiler = null;
+        string? compilerHash = null;
         string? selectedCompiler = null;
         if (File.Exists(Path.Combine(kitFolder, "compile-plan.json")))
         {
             using var plan = JsonDocument.Parse(File.ReadAllText(Path.Combine(kitFolder, "compile-plan.json")));
             if (plan.RootElement.TryGetProperty("externalToolchain", out var external) && external.GetBoolean())
-                completeCompiler = plan.RootElement.GetProperty("externalCompilerSha256").GetString();
+                compilerHash = plan.RootElement.GetProperty("externalCompilerSha256").GetString();
         }
         int verified = 0;
         foreach (var file in kit.Files)
@@ -173,10 +173,10 @@ public static class LocalGameBuild
                 progress?.Report(new ImportProgress(verified, kit.Files.Length, "Checking build files", "First-run setup"));
         }
         if (hash != Sha(Path.Combine(kitFolder, ManifestName))) throw new IOException("The build kit changed during validation.");
-        if (completeCompiler is not null)
+        if (compilerHash is not null)
         {
             if (kit.Toolchain != "llvm-mingw") throw new IOException("Incompatible compiler configuration in the build kit.");
-            selectedCompiler = await PortableCompilerSetup.Ensure(completeCompiler, progress, cancel).ConfigureAwait(false);
+            selectedCompiler = await PortableCompilerSetup.Ensure(compilerHash, progress, cancel).ConfigureAwait(false);
         }
         if (kit.Toolchain == "msvc")
         {
