@@ -159,10 +159,10 @@ public static class Storage
                 }
                 File.SetLastWriteTimeUtc(target, file.LastWriteTimeUtc);
             }
-            var source2 = ReadLocation(source) ?? new Location(source, installation);
+            var sourceLocation = ReadLocation(source) ?? new Location(source, installation);
             if (stampLocation)
             {
-                await RewritePaths(staging, source, destination, source2.Installation, installation, cancel);
+                await RewritePaths(staging, source, destination, sourceLocation.Installation, installation, cancel);
                 await WriteJson(Path.Combine(staging, MarkerName), new Location(destination, Full(installation)), cancel);
             }
             cancel.ThrowIfCancellationRequested();
