@@ -29,7 +29,7 @@ internal static partial class PortableCompilerSetup {
         var staging = LocalGameBuild.Inside(parent, "unpack-" + Guid.NewGuid().ToString("N"));
         try {
             await Download(zip, progress, cancel);
-            var file = new List<InstalledFile>();
+            var files = new List<InstalledFile>();
             Directory.CreateDirectory(staging);
             using (var archive = ZipFile.OpenRead(zip)) {
                 if (archive.Entries.Count > 20000 || archive.Entries.Sum(e => e.Length) > 2L << 30) throw new IOException("Invalid compiler archive size.");
@@ -55,12 +55,12 @@ internal static partial class PortableCompilerSetup {
                         }
                         if (count != entry.Length) throw new IOException("Compiler archive is incomplete.");
                     }
-                    file.Add(new(rel, entry.Length, Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant()));
+                    files.Add(new(rel, entry.Length, Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant()));
                     if (++done % 100 == 0) progress?.Report(new(done, 5601, "Preparing Windows x64 build tools", "Preparing compiler"));
                 }
             }
-            if (file.Count != 5601 || file.SingleOrDefault(f => f.Path == Driver)?.Sha256 != CompilerHash) throw new IOException("Compiler archive does not match the supported build tools.");
-            await File.WriteAllTextAsync(Path.Combine(staging, "compiler-setup.json"), JsonSerializer.Serialize(new Receipt(1, ArchiveHash, [.. file])), cancel);
+            if (files.Count != 5601 || files.SingleOrDefault(f => f.Path == Driver)?.Sha256 != CompilerHash) throw new IOException("Compiler archive does not match the supported build tools.");
+            await File.WriteAllTextAsync(Path.Combine(staging, "compiler-setup.json"), JsonSerializer.Serialize(new Receipt(1, ArchiveHash, [.. files])), cancel);
             cancel.ThrowIfCancellationRequested();
             if (Directory.Exists(folder)) Directory.Move(folder, folder + ".previous-" + Guid.NewGuid().ToString("N"));
             Directory.Move(staging, folder);
