@@ -85,9 +85,9 @@ internal sealed class SlowdownDetector(long frequency, bool requireClock, bool s
 			double duration = (double)(record.Time - start.Time) / frequency;
 			if (duration >= policy.ClockWindow)
 			{
-				double autoRatio = (record.A - start.A) / 60.0 / duration;
+				double clockRatio = (record.A - start.A) / 60.0 / duration;
 				first = record;
-				if (autoRatio < policy.ClockRatio) return symptom ?? Symptom("original-clock-slowdown", arrival);
+				if (clockRatio < policy.ClockRatio) return symptom ?? Symptom("original-clock-slowdown", arrival);
 			}
 			return symptom;
 		}

@@ -43,8 +43,8 @@ public static class SlowdownAnalyzer
                 double seconds = (double)(b.Time - a.Time) / frequency;
                 if (seconds >= policy.ClockWindow)
                 {
-                    double gameSeconds = (b.A - a.A) / 60.0 / seconds;
-                    if (gameSeconds < policy.ClockRatio)
+                    double clockRatio = (b.A - a.A) / 60.0 / seconds;
+                    if (clockRatio < policy.ClockRatio)
                         findings.Add(new SlowdownFinding("measured symptom", $"Original clock advanced {(b.A - a.A) / 60.0:F3} game seconds in {seconds:F3} host seconds; duplicate actor callbacks do not count as updates.", new[] { first.Id, item.Id }, new[] { "recomp/overrides/reo_game_clock_observer.h", "tools/analyze_game_clock.py" }));
                     first = item;
                 }
