@@ -76,21 +76,21 @@ internal sealed class SlowdownTrace : IDisposable
         bool strict=root.GetProperty("Plan").GetProperty("Strict").GetBoolean();
         var policy = SlowdownPolicy.For(strict);
         var detector=new SlowdownDetector(frequency,root.GetProperty("Plan").GetProperty("Game").GetString()=="file1",strict);
-        long n=0,late=0,over=0; double worst=0; long lossEpoch=-1; var triggers=new List<object>();
+        long n=0,frames=0,hitches=0; double worst=0; long lossEpoch=-1; var triggers=new List<object>();
         foreach (var e in Read(Path.Combine(directory, "continuous.csv"))) { n++;
             if (e.LossEpoch != lossEpoch) { detector.Lost(); lossEpoch = e.LossEpoch; }
-            var r=e.Record; if (r.Kind==2) { late++; worst=Math.Max(worst,r.A*1000.0/frequency); if(r.Flags==3u&&r.A>=frequency*policy.FrameWork)over++; }
+            var r=e.Record; if (r.Kind==2) { frames++; worst=Math.Max(worst,r.A*1000.0/frequency); if(r.Flags==3u&&r.A>=frequency*policy.FrameWork)hitches++; }
             var reason = detector.Observe(r) ?? detector.Silence(unchecked((long)r.Time));
             if (reason is not null && triggers.Count < 1000) triggers.Add(new { Evidence=e.Id, Time=r.Time, Reason=reason });
         }
-        SlowdownMonitor.AtomicJson(Path.Combine(directory, "continuous-analysis.json"), new { Basis="Measured timing observations; root cause unknown.", Records=n,FrameScopes=late,FrameWorkHitches=over,WorstFrameWorkMs=worst,Triggers=triggers,Complete=root.GetProperty("Complete").GetBoolean(),Capped=root.GetProperty("Capped").GetBoolean(),Dropped=root.GetProperty("Dropped").GetUInt64() });
+        SlowdownMonitor.AtomicJson(Path.Combine(directory, "continuous-analysis.json"), new { Basis="Measured timing observations; root cause unknown.", Records=n,FrameScopes=frames,FrameWorkHitches=hitches,WorstFrameWorkMs=worst,Triggers=triggers,Complete=root.GetProperty("Complete").GetBoolean(),Capped=root.GetProperty("Capped").GetBoolean(),Dropped=root.GetProperty("Dropped").GetUInt64() });
         File.WriteAllText(Path.Combine(directory,"continuous-report.txt"),FormattableString.Invariant($"""
             Continuous performance evidence
 
             Root cause unknown.
             Records: {n}
-            Frame scopes: {late}
-            Visible frame-work hitches: {over}
+            Frame scopes: {frames}
+            Visible frame-work hitches: {hitches}
             Maximum frame work: {worst:F3} ms
             Complete acquisition: {root.GetProperty("Complete").GetBoolean()}
             Trace capped: {root.GetProperty("Capped").GetBoolean()}
