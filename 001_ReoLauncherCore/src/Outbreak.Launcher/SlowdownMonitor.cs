@@ -404,9 +404,9 @@ public static class SlowdownMonitor
             "report.md",
         ];
         var target = Path.GetFullPath(destination);
-        var targetDirectory = Path.GetFullPath(bundle);
+        var bundleDirectory = Path.GetFullPath(bundle);
         if (
-            targetDirectory.Equals(
+            bundleDirectory.Equals(
                 Path.GetDirectoryName(target),
                 StringComparison.OrdinalIgnoreCase
             )
