@@ -147,18 +147,18 @@ public sealed class Settings
         MemoryCardFile2 ??= "";
         var firstCard = MemoryCardFile1;
         var secondCard = MemoryCardFile2;
-        var settingsFile1Folder = GameSession.LegacySaveFolder(root, "file1");
-        var settingsFile2Folder = GameSession.LegacySaveFolder(root, "file2");
+        var legacyFile1Folder = GameSession.LegacySaveFolder(root, "file1");
+        var legacyFile2Folder = GameSession.LegacySaveFolder(root, "file2");
         Keep(firstCard, "Previous memory card");
         Keep(secondCard, "Previous memory card 2");
         if (MemoryCard.Length == 0)
         {
-            if (HasFiles(settingsFile1Folder)) Keep(settingsFile1Folder, "Outbreak saves");
-            if (HasFiles(settingsFile2Folder)) Keep(settingsFile2Folder, "Outbreak File 2 saves");
+            if (HasFiles(legacyFile1Folder)) Keep(legacyFile1Folder, "Outbreak saves");
+            if (HasFiles(legacyFile2Folder)) Keep(legacyFile2Folder, "Outbreak File 2 saves");
             var current = Game.Id == "file2" ? secondCard : firstCard;
             var other = Game.Id == "file2" ? firstCard : secondCard;
-            var currentFolder = Game.Id == "file2" ? settingsFile2Folder : settingsFile1Folder;
-            var otherFolder = Game.Id == "file2" ? settingsFile1Folder : settingsFile2Folder;
+            var currentFolder = Game.Id == "file2" ? legacyFile2Folder : legacyFile1Folder;
+            var otherFolder = Game.Id == "file2" ? legacyFile1Folder : legacyFile2Folder;
             MemoryCard = current.Length > 0 ? current
                 : other.Length > 0 ? other
                 : HasFiles(currentFolder) ? currentFolder
