@@ -8,15 +8,15 @@ public static class UpdateWorker
         Version version, Action<int> checkpoint = null)
     {
         var package = Updates.Validate(source, version);
-        if (package.Any(file => global::Outbreak.Launcher.Storage.ProtectedUpdatePath(target, file.Path)))
+        if (package.Any(file => Storage.ProtectedUpdatePath(target, file.Path)))
             throw new IOException("The update package must not replace your storage folder or storage location settings.");
-        var current = global::Outbreak.Launcher.Updates.Inventory(target);
+        var current = Updates.Inventory(target);
         var wanted = package.Select(file => file.Path).Append("package-manifest.json")
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var obsolete = current.Where(file => !global::Outbreak.Launcher.Storage.ProtectedUpdatePath(target, file.Path)
+        var obsolete = current.Where(file => !Storage.ProtectedUpdatePath(target, file.Path)
                 && !wanted.Contains(file.Path)
-                && File.Exists(global::Outbreak.Launcher.Updates.SafePath(target, file.Path))
-                && global::Outbreak.Launcher.Updates.Sha(global::Outbreak.Launcher.Updates.SafePath(target, file.Path))
+                && File.Exists(Updates.SafePath(target, file.Path))
+                && Updates.Sha(Updates.SafePath(target, file.Path))
                     .Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
             .Select(file => file.Path).ToList();
         var changed = wanted.Concat(obsolete).Distinct(StringComparer.OrdinalIgnoreCase)
@@ -24,26 +24,26 @@ public static class UpdateWorker
         Directory.CreateDirectory(backup);
         var original = new List<Change>();
         foreach (var relative in changed) {
-            var destination = global::Outbreak.Launcher.Updates.SafePath(target, relative);
+            var destination = Updates.SafePath(target, relative);
             var existed = File.Exists(destination);
             if (existed) {
-                var copy = global::Outbreak.Launcher.Updates.SafePath(backup, relative);
+                var copy = Updates.SafePath(backup, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(destination, copy);
             }
             original.Add(new(relative, existed));
         }
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(backup), "rollback.json"),
-            JsonSerializer.Serialize(original, global::Outbreak.Launcher.Updates.Json));
+            JsonSerializer.Serialize(original, Updates.Json));
         var completed = new List<Change>();
         try {
             // A package may contain many individually verified files, but the manifest is the
             // single commit marker. Move it last so an interrupted update can never look complete.
             foreach (var relative in changed.OrderBy(p => p == "package-manifest.json" ? 2
                 : p == "distribution.json" ? 1 : 0)) {
-                var destination = global::Outbreak.Launcher.Updates.SafePath(target, relative);
+                var destination = Updates.SafePath(target, relative);
                 if (wanted.Contains(relative)) {
-                    var origin = global::Outbreak.Launcher.Updates.SafePath(source, relative);
+                    var origin = Updates.SafePath(source, relative);
                     Directory.CreateDirectory(Path.GetDirectoryName(destination));
                     var temp = destination + ".norrador-new-" + Guid.NewGuid().ToString("N");
                     try {
@@ -60,9 +60,9 @@ public static class UpdateWorker
             var restoreErrors = new List<Exception>();
             foreach (var item in completed.AsEnumerable().Reverse()) {
                 try {
-                    var destination = global::Outbreak.Launcher.Updates.SafePath(target, item.Path);
+                    var destination = Updates.SafePath(target, item.Path);
                     if (item.Existed)
-                        File.Copy(global::Outbreak.Launcher.Updates.SafePath(backup, item.Path),
+                        File.Copy(Updates.SafePath(backup, item.Path),
                             destination, overwrite: true);
                     else if (File.Exists(destination)) File.Delete(destination);
                 } catch (Exception restore) { restoreErrors.Add(restore); }
@@ -107,10 +107,10 @@ public static class UpdateWorker
         string failure = null;
         try {
             plan = ReadPlan(file);
-            global::Outbreak.Launcher.Updates.Validate(plan.Source,
-                global::Outbreak.Launcher.Updates.ReleaseVersion(plan.Version),
+            Updates.Validate(plan.Source,
+                Updates.ReleaseVersion(plan.Version),
                 expectedVersion: plan.Version);
-            using (new FileStream(global::Outbreak.Launcher.Updates.SafePath(plan.Target, ".norrador-update.lock"), FileMode.OpenOrCreate,
+            using (new FileStream(Updates.SafePath(plan.Target, ".norrador-update.lock"), FileMode.OpenOrCreate,
                 FileAccess.ReadWrite, FileShare.None)) {
                 var ready = Path.Combine(plan.Work, "ready.json");
                 File.WriteAllText(ready + ".tmp", JsonSerializer.Serialize(new { pid = Environment.ProcessId }));
@@ -134,7 +134,7 @@ public static class UpdateWorker
                 if (!File.Exists(Path.Combine(plan.Work, "commit.json"))) return 2;
                 await Task.Run(() => InstallFiles(plan.Source, plan.Target,
                     Path.Combine(plan.Work, "backup"),
-                    global::Outbreak.Launcher.Updates.ReleaseVersion(plan.Version))).ConfigureAwait(false);
+                    Updates.ReleaseVersion(plan.Version))).ConfigureAwait(false);
             }
         } catch (Exception error) {
             failure = error.Message;
@@ -145,7 +145,7 @@ public static class UpdateWorker
         File.WriteAllText(result, JsonSerializer.Serialize(new {
             success = failure is null, version = plan.Version,
             error = failure, restored, backup = Path.Combine(plan.Work, "backup"),
-            target = plan.Target, completedAt = DateTime.UtcNow }, global::Outbreak.Launcher.Updates.Json));
+            target = plan.Target, completedAt = DateTime.UtcNow }, Updates.Json));
         if (parentExited) {
             var info = new ProcessStartInfo(Path.Combine(plan.Target, "Outbreak.Launcher.exe")) {
                 UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = plan.Target };
