@@ -59,7 +59,7 @@ internal static class RawInputPads
                 }
                 if (written>capacity) return null;
                 var handles=new HashSet<nint>(); var pads=new List<Device>();
-                for (int i=0;i<(long)written;i++)
+                for (int i=0;i<written;i++)
                 {
                     var item=Marshal.PtrToStructure<DeviceList>(buffer+checked(i*(int)size)); handles.Add(item.Handle);
                     if (item.Type==2) if (Read(item.Handle) is { } pad) pads.Add(pad);
