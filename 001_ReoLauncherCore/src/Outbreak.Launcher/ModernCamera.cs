@@ -38,7 +38,7 @@ public sealed class ModernCameraOptions
 public static class ModernCamera
 {
   public const String BuildMarker = "REO_CAMERA_MOD";
-  private static readonly System.Collections.Generic.Dictionary<string, (long Len, DateTime Mtime, bool Supported)> supportCache = new();
+  private static readonly Dictionary<string, (long Len, DateTime Mtime, bool Supported)> supportCache = new();
 
   /// <summary>Game env for the camera mod; empty when the camera is disabled.</summary>
   public static IReadOnlyDictionary<string, string> Environment(ModernCameraOptions options)
@@ -63,7 +63,7 @@ public static class ModernCamera
   /// <summary>Whether the game executable carries the camera mod (cached per file size and time).</summary>
   public static bool Supported(string image)
   {
-    var info = new System.IO.FileInfo(image);
+    var info = new FileInfo(image);
     if (!info.Exists) return false;
     lock (supportCache)
       if (supportCache.TryGetValue(info.FullName, out var known) && known.Len == info.Length && known.Mtime == info.LastWriteTimeUtc) return known.Supported;

@@ -1,5 +1,3 @@
-using Outbreak.Launcher;
-
 namespace Outbreak.Launcher;
 
 internal static class SignupEndpoints
