@@ -197,8 +197,9 @@ public static class LocalGameBuild
         };
         string Substitute(string arg)
         {
+            if (values.Keys.Aggregate(arg, (text, key) => text.Replace(key, "", StringComparison.Ordinal)).IndexOfAny(['{', '}']) >= 0)
+                throw new IOException("A build step contains an unknown substitution.");
             foreach (var (key, value) in values) arg = arg.Replace(key, value, StringComparison.Ordinal);
-            if (arg.Contains('{') || arg.Contains('}')) throw new IOException("A build step contains an unknown substitution.");
             return arg;
         }
         void Progress(string line)
