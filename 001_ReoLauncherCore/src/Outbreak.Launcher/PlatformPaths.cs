@@ -69,7 +69,7 @@ public static class PlatformPaths
                 return executable;
         }
         var file = game == "file2" ? "reo_recomp_file2" : "reo_recomp";
-        return Path.Combine(root, OperatingSystem.IsWindows() ? "build-ninja" : "build-" + Platform, "recomp",
+        return Path.Combine(root, OperatingSystem.IsWindows() ? "build-ninja" : OperatingSystem.IsMacOS() ? "build-macos" : "build-" + Platform, "recomp",
             file + (OperatingSystem.IsWindows() ? ".exe" : ""));
     }
 }
