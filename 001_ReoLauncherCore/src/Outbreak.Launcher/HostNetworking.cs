@@ -193,8 +193,10 @@ internal static class HostNetworking
                     ("NewEnabled", "1"), ("NewPortMappingDescription", RuleName(port)), ("NewLeaseDuration", "0"));
                 forwarded.Add(port);
             }
-            var reply = await Soap("GetExternalIPAddress", cancel.Token);
-            return new(true, "", reply.Descendants().FirstOrDefault(e => e.Name.LocalName == "NewExternalIPAddress")?.Value);
+            string? external = null;
+            try { external = (await Soap("GetExternalIPAddress", cancel.Token)).Descendants().FirstOrDefault(e => e.Name.LocalName == "NewExternalIPAddress")?.Value; }
+            catch (Exception error) when (error is HttpRequestException or SocketException or OperationCanceledException or System.Xml.XmlException) { }
+            return new(true, "", external);
         }
         catch (Exception error) when (error is HttpRequestException or SocketException or OperationCanceledException or System.Xml.XmlException)
         {
@@ -209,7 +211,7 @@ internal static class HostNetworking
         foreach (var port in forwarded.ToList())
         {
             try { await Soap("DeletePortMapping", cancel.Token, ("NewRemoteHost", ""), ("NewExternalPort", $"{port.Number}"), ("NewProtocol", port.Protocol)); }
-            catch (Exception error) when (error is HttpRequestException or SocketException or OperationCanceledException) { }
+            catch (Exception error) when (error is HttpRequestException or SocketException or OperationCanceledException or System.Xml.XmlException) { }
             forwarded.Remove(port);
         }
     }
