@@ -89,6 +89,18 @@ public sealed class ContentHubTests : IDisposable
     }
 
     [Fact]
+    public void FilesWithTheSameContentArePulledInParallelLanes()
+    {
+        string same = new string('x', 4 << 20);
+        string hub = Publish(Enumerable.Range(0, 8).Select(i => ($"Mods/zz_Overhaul/Same{i}.txt", same)).ToArray());
+
+        // Eight lanes fetch the one blob: each file is in place after the first pass, with no repair pass.
+        var pull = Pull(hub);
+        Assert.True(pull.Ok && pull.Complete, string.Join("\n", _log));
+        Assert.Contains("content post-check clean pass=0 files=8", _log);
+    }
+
+    [Fact]
     public void PointerWithWrongSignatureIsRefused()
     {
         string hub = Publish(("Mods/zz_Overhaul/ModInfo.xml", "<xml/>"));

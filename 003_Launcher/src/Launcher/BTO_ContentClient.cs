@@ -1206,6 +1206,7 @@ internal static class BTO_ContentClient
         int next = 0;              // index of the next unclaimed entry
         int started = 0;
         object gate = new object();
+        HashSet<string> fetching = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // entries with one hash share a .part: one lane at a time
         int lastBarTick = 0;
 
         int lanes = (batch.Count < 2) ? 1 : Math.Min(BlobWorkers, batch.Count);
@@ -1226,7 +1227,7 @@ internal static class BTO_ContentClient
                         return;
                     }
                     Entry e;
-                    long doneAt;
+                    long laneBytes = 0;
                     lock (gate)
                     {
                         if (res.Cancelled) return;
@@ -1238,7 +1239,7 @@ internal static class BTO_ContentClient
                         // Show the lane immediately: fetching a big .unity3d
                         // can take minutes with no UI update at all.
                         if (ui != null) ui.SetLane(lane, Leaf(e.P), 0, Math.Max(1L, e.N));
-                        doneAt = doneBytes;
+                        while (!fetching.Add(e.S)) Monitor.Wait(gate);
                     }
                     int lastLaneTick = 0;
                     string leaf = Leaf(e.P);
@@ -1248,7 +1249,7 @@ internal static class BTO_ContentClient
                         delegate (long n)
                         {
                             long doneNow;
-                            lock (gate) { doneBytes += n; doneNow = doneBytes; }
+                            lock (gate) { doneBytes += n; laneBytes += n; doneNow = doneBytes; }
                             if (ui == null) return;
                             int now = Environment.TickCount;
                             int lastBar = lastBarTick;
@@ -1271,10 +1272,11 @@ internal static class BTO_ContentClient
                         verifyCache);
                     lock (gate)
                     {
+                        fetching.Remove(e.S); Monitor.PulseAll(gate);
                         if (!ok)
                         {
                             if (cancelled != null && cancelled()) { res.Cancelled = true; }
-                            else { res.Failed++; doneBytes = doneAt + Math.Max(0L, e.N); }
+                            else { res.Failed++; doneBytes += Math.Max(0L, e.N) - laneBytes; }
                             continue;
                         }
                         res.Downloaded++;
