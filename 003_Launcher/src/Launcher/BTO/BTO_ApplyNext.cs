@@ -73,7 +73,7 @@ namespace Launcher.BTO
                 string stale = dest + ".bto-stale";
                 try { if (File.Exists(stale)) File.Delete(stale); } catch { }
                 if (File.Exists(dest)) File.Move(dest, stale);
-                File.Move(next, dest);
+                try { File.Move(next, dest); } catch { if (File.Exists(stale) && !File.Exists(dest)) File.Move(stale, dest); throw; }
                 try { if (File.Exists(stale)) File.Delete(stale); } catch { }
                 return true;
             }
