@@ -44,7 +44,7 @@ internal static class LauncherOs {
       foreach(Process p in Process.GetProcessesByName("7DaysToDie")) {
         try {
           if(string.Equals(Path.GetDirectoryName(p.MainModule.FileName), dir.TrimEnd('\\', '/'), LauncherPlatform.FsCompare)) return true;
-        } catch { }
+        } catch { } finally { p.Dispose(); }
       }
     } catch { }
     return false;
