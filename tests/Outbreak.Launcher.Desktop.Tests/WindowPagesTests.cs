@@ -2,6 +2,8 @@ using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 
 [assembly: AvaloniaTestApplication(typeof(Outbreak.Launcher.Desktop.Tests.WindowPagesTests))]
@@ -16,8 +18,8 @@ public sealed class WindowPagesTests
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
-    [Fact]
-    public async Task TheWindowShowsEachPage()
+    // Opens the window as App.Start does: storage first, then the window with the program's arguments.
+    static async Task InWindow(Action<MainWindow> use)
     {
         var home = Directory.CreateTempSubdirectory("outbreak-window-").FullName;
         var session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(WindowPagesTests).Assembly);
@@ -25,21 +27,13 @@ public sealed class WindowPagesTests
         {
             await session.Dispatch(async () =>
             {
-                // As App.Start does: storage first, then the window with the program's arguments.
                 var root = PlatformPaths.FindRoot(AppContext.BaseDirectory);
                 Storage.Configure(root, home);
                 await Storage.Initialize(root);
                 var window = new MainWindow(["--data-home", home, "--static-capture"]);
                 window.Show();
                 Dispatcher.UIThread.RunJobs();
-                foreach (var page in Pages)
-                {
-                    window.ShowPage(page);
-                    Dispatcher.UIThread.RunJobs();
-                    Assert.All(Pages, other => Assert.Equal(other == page, window.FindControl<Control>("Page" + other)!.IsVisible));
-                    using var frame = window.CaptureRenderedFrame();
-                    Assert.NotNull(frame);
-                }
+                use(window);
                 window.Close();
                 return true;
             }, CancellationToken.None);
@@ -50,6 +44,50 @@ public sealed class WindowPagesTests
             Directory.Delete(home, true);
         }
     }
+
+    [Fact]
+    public Task TheWindowShowsEachPage() => InWindow(window =>
+    {
+        foreach (var page in Pages)
+        {
+            window.ShowPage(page);
+            Dispatcher.UIThread.RunJobs();
+            Assert.All(Pages, other => Assert.Equal(other == page, window.FindControl<Control>("Page" + other)!.IsVisible));
+            using var frame = window.CaptureRenderedFrame();
+            Assert.NotNull(frame);
+        }
+    });
+
+    // A card being deleted holds the card controls and says so; a settings file that cannot be written is
+    // reported when a game or an asset pack is chosen, not overwritten by "Ready" nor thrown out of the handler.
+    [Fact]
+    public Task CardDeletionAndFailedSavesShowInTheWindow() => InWindow(window =>
+    {
+        T Find<T>(string name) where T : Control => window.FindControl<T>(name)!;
+        var status = Find<Compatibility.StatusText>("Status");
+
+        window.ShowPage("Saves");
+        Find<TextBox>("NewCardName").Text = "Spare";
+        Find<TextBox>("NewCardName").RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        Assert.Equal("Memory card created.", status.Text);
+        Find<Button>("DeleteCardButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Find<Button>("ConfirmDeleteCardButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.False(Find<Control>("CardControls").IsEnabled);
+        Assert.Equal("Deleting this card...", Find<TextBlock>("CardBusyHint").Text);
+        var wait = Stopwatch.StartNew();
+        while (!Find<Control>("CardControls").IsEnabled && wait.Elapsed.TotalSeconds < 10) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(10); }
+        Assert.True(Find<Control>("CardControls").IsEnabled);
+
+        window.settings.EnabledAssetPaks.Add("gone-pack");
+        window.ShowPage("Mods");
+        Directory.CreateDirectory(Path.Combine(Settings.Home, "settings.json.tmp"));
+        Find<StackPanel>("ModList").Children.OfType<CheckBox>().Single(box => "gone-pack".Equals(box.Tag)).IsChecked = false;
+        Assert.Contains("settings.json.tmp", status.Text);
+        window.ShowPage("Play");
+        status.Text = "";
+        Find<ListBox>("GamePicker").SelectedIndex = 1;
+        Assert.Contains("settings.json.tmp", status.Text);
+    });
 
     // The background video: paused after it opens, even twice, it plays on to its end once Play is called.
     [Fact]

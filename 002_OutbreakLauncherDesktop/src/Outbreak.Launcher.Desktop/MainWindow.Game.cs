@@ -122,8 +122,8 @@ public partial class MainWindow:Window
  {
   if(!initialized||game.Running||launching||updating||backingUp||updateRestarting)return;
   settings.SelectedGame=(string)((Control)sender!).Tag!;
-  try {if(!args.Contains("--screenshot"))settings.Save();} catch(IOException ex){Status.Text=ex.Message;}
-  Status.Text=Playable(settings.Game.Id)?"Ready":"File #2 is not available yet.";RefreshGameUi();UpdateSaves();
+  try {if(!args.Contains("--screenshot"))settings.Save();Status.Text=Playable(settings.Game.Id)?"Ready":"File #2 is not available yet.";} catch(Exception ex)when(ex is IOException or UnauthorizedAccessException){Status.Text=ex.Message;}
+  RefreshGameUi();UpdateSaves();
  }
  void RefreshGameUi()
  {

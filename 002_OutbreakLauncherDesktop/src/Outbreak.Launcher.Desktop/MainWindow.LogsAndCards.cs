@@ -246,7 +246,7 @@ public partial class MainWindow : Window {
     }
 
     private void RefreshCardAvailability() {
-        CardControls.IsEnabled = !updating && !game.Running && !launching && !backingUp;
+        CardControls.IsEnabled = !updating && !game.Running && !launching && !backingUp && !deletingCard;
         DeleteCardButton.IsEnabled = CardControls.IsEnabled
             && CardSelection.SelectedItem is MemoryCardOption card
             && settings.MemoryCards.Any(c => c.Folder.Equals(card.Folder, StringComparison.OrdinalIgnoreCase))

@@ -15,7 +15,7 @@ public partial class MainWindow: Window
 			settings.Save();
 			Status.Text = "Asset packs saved. Changes apply on next solo launch.";
 		}
-		catch (IOException ex)
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
 			Status.Text = ex.Message;
 		}
