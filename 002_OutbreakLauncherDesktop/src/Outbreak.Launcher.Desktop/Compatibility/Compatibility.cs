@@ -106,18 +106,19 @@ public static class ViewProperties
         {
             get
             {
-                return control.Classes.Count > 0 ? new Style(control.Classes[0]) : null;
+                return control.Classes.FirstOrDefault(name => !name.StartsWith(':')) is { } key ? new Style(key) : null;
             }
             set
             {
                 if(value is null) return;
+                control.Classes.Clear();
+                control.Classes.Add(value.Key);
                 if(value.Key == "ModOption")
                     control.Classes.Add("CheatOption");
                 if(value.Key == "GameFilePath")
                     control.Classes.Add("CoopTextInput");
                 if(value.Key == "CoopStatus")
                     control.Classes.Add("Hint");
-                control.Classes.Add(value.Key);
             }
         }
     }
@@ -252,10 +253,11 @@ public static class Motion
     {
         var start = from ?? target.GetValue(property);
         runs.RemoveAll(candidate => candidate.Target == target && candidate.Property == property);
-        if(!tracks.TryGetValue((target, property), out var track))
+        var targetTracks = tracks.GetOrCreateValue(target);
+        if(!targetTracks.TryGetValue(property, out var track))
         {
             track = new() { Value = start };
-            tracks[(target, property)] = track;
+            targetTracks[property] = track;
             track.Binding = target.Bind(property, track, BindingPriority.Animation);
         }
         track.Publish(start);
@@ -275,7 +277,7 @@ public static class Motion
     public static void StopAnimation(this AvaloniaObject target, StyledProperty<double> property)
     {
         runs.RemoveAll(candidate => candidate.Target == target && candidate.Property == property);
-        if(tracks.Remove((target, property), out var track)) track.Binding?.Dispose();
+        if(tracks.TryGetValue(target, out var targetTracks) && targetTracks.Remove(property, out var track)) track.Binding?.Dispose();
     }
 
     private static DispatcherTimer CreateClock()
@@ -302,7 +304,8 @@ public static class Motion
         if(runs.Count == 0) clock?.Stop();
     }
 
-    private static readonly Dictionary<(AvaloniaObject, AvaloniaProperty), Track> tracks = new();
+    // Weak on the target: a finished animation keeps its value, but not a control that is discarded.
+    private static readonly ConditionalWeakTable<AvaloniaObject, Dictionary<AvaloniaProperty, Track>> tracks = new();
     private static readonly List<Run> runs = new();
 
     // Keeps exactly one producer per animated pair.
