@@ -291,11 +291,12 @@ internal static class GdiText
 		if (!fonts.TryGetValue(key, out var handle))
 		{
 			handle = CreateFontW(-device, 0, 0, 0, (int)typeface.Weight, key.italic ? 1u : 0, 0, 0, 1, 0, 0, 5, 0, family);
-			_ = SelectObject(dc, handle);
+			var previous = SelectObject(dc, handle);
 			var actual = new System.Text.StringBuilder(64);
 			_ = GetTextFaceW(dc, actual.Capacity, actual);
 			if (!string.Equals(actual.ToString(), family, StringComparison.OrdinalIgnoreCase))
 			{
+				_ = SelectObject(dc, previous);
 				_ = DeleteObject(handle);
 				handle = nint.Zero;
 			}
