@@ -294,6 +294,7 @@ public partial class MainWindow : Window, ILauncherUi
             }
             if (_closed || gen != _peekGen || _busy)
             {
+                if (gen == _peekGen) Interlocked.Exchange(ref _peekBusy, 0);
                 return;
             }
             Interlocked.Exchange(ref _peekBusy, 0);
