@@ -22,7 +22,7 @@ static class ArtworkLoader {
                 foreach (var extension in new[] { ".jpg", ".png" })
                 {
                     var path = Path.Combine(folder, stem + "-wrap" + extension);
-                    var decoded = Load(path, 0);
+                    using var decoded = Load(path, 0);
                     if (decoded is null) continue;
                     var width = decoded.PixelSize.Width;
                     var height = decoded.PixelSize.Height;
