@@ -266,6 +266,7 @@ public sealed partial class VideoSurface : Control, IDisposable
                 }
                 while (true)
                 {
+                    token.ThrowIfCancellationRequested();
                     if (!playing && !token.IsCancellationRequested)
                     {
                         await resume.Task.WaitAsync(token).ConfigureAwait(false);
