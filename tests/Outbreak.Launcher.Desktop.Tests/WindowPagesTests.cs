@@ -59,7 +59,7 @@ public sealed class WindowPagesTests
     });
 
     // A card being deleted holds the card controls and says so; a settings file that cannot be written is
-    // reported when a game or an asset pack is chosen, not overwritten by "Ready" nor thrown out of the handler.
+    // reported when an asset pack, a game or a setting is chosen, not overwritten by "Ready" nor thrown out of the handler.
     [Fact]
     public Task CardDeletionAndFailedSavesShowInTheWindow() => InWindow(window =>
     {
@@ -87,6 +87,9 @@ public sealed class WindowPagesTests
         status.Text = "";
         Find<ListBox>("GamePicker").SelectedIndex = 1;
         Assert.Contains("settings.json.tmp", status.Text);
+        status.Text = "";
+        Find<CheckBox>("Fullscreen").IsChecked = Find<CheckBox>("Fullscreen").IsChecked != true;
+        Assert.StartsWith("Settings could not be saved: ", status.Text);
     });
 
     // The background video: paused after it opens, even twice, it plays on to its end once Play is called.

@@ -494,7 +494,7 @@ public partial class MainWindow : Window
                 ? "Original assets will be exported during setup."
                 : "Original asset export is optional. Use Export now after importing.";
         }
-        catch (IOException ex) { Status.Text = ex.Message; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Status.Text = ex.Message; }
     }
 
     private async void ExportOriginalAssetsClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

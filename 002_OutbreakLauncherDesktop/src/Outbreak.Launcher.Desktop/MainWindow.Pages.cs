@@ -64,7 +64,7 @@ public partial class MainWindow : Window
 		var b=(CheckBox)sender!;
 		if(b.Tag is string id){settings.EnabledCheats.RemoveAll(x=>x==id);if(b.IsChecked==true)settings.EnabledCheats.Add(id);}
 		else settings.CheatsEnabled=b.IsChecked==true;
-		try{settings.Save();UpdateCheatState();RefreshGameUi();}catch(IOException ex){Status.Text=ex.Message;}
+		try{settings.Save();UpdateCheatState();RefreshGameUi();}catch(Exception ex)when(ex is IOException or UnauthorizedAccessException){Status.Text=ex.Message;}
 	}
 	private async void ImportCheats(object? sender,RoutedEventArgs e)
 	{
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
 		ReadAudioSettings();
 		WindowSize.IsEnabled=!settings.Fullscreen;
 		try{settings.Save();if(sender!=audioSender&&currentPage!="Graphics")Status.Text="Saved · Changes apply on the next launch";}
-		catch(IOException ex){Status.Text="Settings could not be saved: "+ex.Message;}
+		catch(Exception ex)when(ex is IOException or UnauthorizedAccessException){Status.Text="Settings could not be saved: "+ex.Message;}
 		SessionSummary.Text="GPU rendering / "+controller.SelectedDevice.Name;
 		PublishLiveSettings();InvalidateGraphicsPreview();
 	}
