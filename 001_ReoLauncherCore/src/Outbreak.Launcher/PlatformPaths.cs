@@ -7,6 +7,7 @@ public static class PlatformPaths
 {
     public static string Platform => OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : "linux";
     public static string RuntimeId => Platform + "-" + RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
+    public static string BuildFolder => OperatingSystem.IsWindows() ? "build-ninja" : OperatingSystem.IsMacOS() ? "build-macos" : "build-" + Platform;
 
     public static string DataHome(string root)
     {
@@ -69,7 +70,7 @@ public static class PlatformPaths
                 return executable;
         }
         var file = game == "file2" ? "reo_recomp_file2" : "reo_recomp";
-        return Path.Combine(root, OperatingSystem.IsWindows() ? "build-ninja" : OperatingSystem.IsMacOS() ? "build-macos" : "build-" + Platform, "recomp",
+        return Path.Combine(root, BuildFolder, "recomp",
             file + (OperatingSystem.IsWindows() ? ".exe" : ""));
     }
 }

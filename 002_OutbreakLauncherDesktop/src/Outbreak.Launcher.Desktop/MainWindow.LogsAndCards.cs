@@ -168,7 +168,7 @@ public partial class MainWindow : Window {
             ? Directory.EnumerateDirectories(sessionsRoot).OrderDescending().Take(40)
                 .Select(d => new LogSession(Path.GetFileName(d), d)).ToList()
             : new List<LogSession> { };
-        var build = Path.Combine(root, OperatingSystem.IsWindows() ? "build-ninja" : OperatingSystem.IsMacOS() ? "build-macos" : "build-" + PlatformPaths.Platform, "play");
+        var build = Path.Combine(root, PlatformPaths.BuildFolder, "play");
         if (File.Exists(Path.Combine(build, "stderr.log"))) sessions.Add(new LogSession("Existing game logs", build));
         logUiUpdating = true;
         LogSessionPicker.ItemsSource = sessions;
