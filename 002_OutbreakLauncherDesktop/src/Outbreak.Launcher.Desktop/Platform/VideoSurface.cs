@@ -267,7 +267,7 @@ public sealed partial class VideoSurface : Control, IDisposable
                 while (true)
                 {
                     token.ThrowIfCancellationRequested();
-                    if (!playing && !token.IsCancellationRequested)
+                    if (!playing)
                     {
                         await resume.Task.WaitAsync(token).ConfigureAwait(false);
                         continue;
