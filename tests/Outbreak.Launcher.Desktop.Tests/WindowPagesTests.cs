@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -90,6 +91,30 @@ public sealed class WindowPagesTests
         status.Text = "";
         Find<CheckBox>("Fullscreen").IsChecked = Find<CheckBox>("Fullscreen").IsChecked != true;
         Assert.StartsWith("Settings could not be saved: ", status.Text);
+    });
+
+    // The Play page builds File #1's case, which has no cover, and a drag on it turns it.
+    [Fact]
+    public Task ADragTurnsTheGameCase() => InWindow(window =>
+    {
+        var view = window.FindControl<Control>("GameCase1")!;
+        var box = new PixelRect(PixelPoint.FromPoint(view.TranslatePoint(default, window)!.Value, 1), PixelSize.FromSize(view.Bounds.Size, 1));
+        byte[] Picture()
+        {
+            Dispatcher.UIThread.RunJobs();
+            using var frame = window.CaptureRenderedFrame()!;
+            using var pixels = frame.Lock();
+            var picture = new byte[box.Width * box.Height * 4];
+            for (var y = 0; y < box.Height; y++)
+                Marshal.Copy(pixels.Address + (box.Y + y) * pixels.RowBytes + box.X * 4, picture, y * box.Width * 4, box.Width * 4);
+            return picture;
+        }
+        var resting = Picture();
+        var center = box.ToRect(1).Center;
+        window.MouseDown(center, MouseButton.Left);
+        window.MouseMove(center + new Point(60, 0), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(center + new Point(60, 0), MouseButton.Left);
+        Assert.NotEqual(resting, Picture());
     });
 
     // The background video: paused after it opens, even twice, it plays on to its end once Play is called.

@@ -671,7 +671,7 @@ public class GameCaseView : Control {
 
 	private readonly DispatcherTimer idleReturnTimer = new() { Interval = TimeSpan.FromMilliseconds(3000) };
 	private readonly DispatcherTimer frames = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(16.66) };
-	private double turn, tilt;
+	private double turn = 26, tilt = -5;
 	private Window? owner;
 	private bool held, animated, dragging, manuallyRotated, returning, coasting;
 	private int motionEpoch, lightingEpoch;
@@ -707,6 +707,18 @@ public class GameCaseView : Control {
 
 	public static readonly StyledProperty<IImage?> SpineCoverProperty =
 		AvaloniaProperty.Register<GameCaseView, IImage?>(nameof(SpineCover));
+
+	public GameCaseView() {
+		frames.Tick += FrameTick;
+		idleReturnTimer.Tick += IdleReturnTick;
+		AttachedToVisualTree += AttachedToTree;
+		DetachedFromVisualTree += DetachedFromTree;
+		PointerPressed += BeginDrag;
+		PointerMoved += Drag;
+		PointerReleased += EndDrag;
+		PointerCaptureLost += CaptureLost;
+		RefreshAppearance();
+	}
 
 	private void FrameTick(object? sender, EventArgs e) {
 		Step();
@@ -752,6 +764,10 @@ public class GameCaseView : Control {
 		if (change.Property == CoverProperty || change.Property == BackCoverProperty ||
 			change.Property == SpineCoverProperty || change.Property == IsAvailableProperty || change.Property == EditionProperty) {
 			RefreshAppearance();
+		}
+
+		if (change.Property == EditionProperty) {
+			turn = Edition == 2 ? 18 : 26;
 		}
 
 		if (change.Property == IsEnabledProperty || change.Property == IsEffectivelyEnabledProperty) {
