@@ -671,7 +671,7 @@ public class GameCaseView : Control {
 
 	private readonly DispatcherTimer idleReturnTimer = new() { Interval = TimeSpan.FromMilliseconds(3000) };
 	private readonly DispatcherTimer frames = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(16.66) };
-	private double turn = 26, tilt = -5;
+	private double turn, tilt = -5;
 	private Window? owner;
 	private bool held, animated, dragging, manuallyRotated, returning, coasting;
 	private int motionEpoch, lightingEpoch;
@@ -680,6 +680,7 @@ public class GameCaseView : Control {
 	private long lastDragStamp;
 	private Vector dragVelocity;
 	private Tween? turnMotion, tiltMotion, lightMotion;
+	private double Home => Edition == 2 ? 18 : 26;
 
 	private double CameraDistance(double width, double height) {
 		var halfFov = FieldOfView * Math.PI / 360;
@@ -717,6 +718,7 @@ public class GameCaseView : Control {
 		PointerMoved += Drag;
 		PointerReleased += EndDrag;
 		PointerCaptureLost += CaptureLost;
+		turn = Home;
 		RefreshAppearance();
 	}
 
@@ -767,7 +769,7 @@ public class GameCaseView : Control {
 		}
 
 		if (change.Property == EditionProperty) {
-			turn = Edition == 2 ? 18 : 26;
+			turn = Home;
 		}
 
 		if (change.Property == IsEnabledProperty || change.Property == IsEffectivelyEnabledProperty) {
@@ -939,7 +941,7 @@ public class GameCaseView : Control {
 			CancelDrag(e.Pointer);
 			manuallyRotated = false;
 			StopMotion();
-			turn = Edition == 2 ? 18 : 26;
+			turn = Home;
 			tilt = -5;
 			InvalidateVisual();
 			UpdateMotion();
@@ -1146,7 +1148,7 @@ public class GameCaseView : Control {
 		}
 
 		StopMotion();
-		var home = Edition == 2 ? 18 : 26;
+		var home = Home;
 		if (!SystemParameters.ClientAreaAnimation) {
 			turn = home;
 			tilt = -5;
